@@ -26,6 +26,7 @@ using Android.Util;
 using Android.Views;
 using Android.Widget;
 using Android.Nfc;
+using Android.Runtime;
 using Plugin.Geolocator;
 using Mono.Data.Sqlite;
 using Plugin.CurrentActivity;

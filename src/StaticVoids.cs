@@ -472,8 +472,8 @@ namespace WorkTime
                     _ms.Position = 0;
 
                 var message = new MimeMessage();
-                message.From.Add(new MailboxAddress(App.SourceEmail));
-                message.To.Add(new MailboxAddress(toEmail));
+                message.From.Add(MailboxAddress.Parse(App.SourceEmail));
+                message.To.Add(MailboxAddress.Parse(toEmail));
                 message.Subject = subject;
 
                 var bodyBuilder = new BodyBuilder();

@@ -280,8 +280,8 @@ SendTestEmail(SourceEmail.Text.Trim(), SourceEmailPass.Text.Trim(), SmtpServer.T
 				//Отправка письма
 				Guid g = Guid.NewGuid();
 				var message = new MimeMessage();
-				message.From.Add(new MailboxAddress(SourceEmail));
-				message.To.Add(new MailboxAddress(SourceEmail));
+				message.From.Add(MailboxAddress.Parse(SourceEmail));
+				message.To.Add(MailboxAddress.Parse(SourceEmail));
 				message.Subject = "Регистартор рабочего времени (" + App.DeviceName + ") - проверка настроек - " + g.ToString();
 				BodyBuilder bodyBuilder = new BodyBuilder();
 				bodyBuilder.HtmlBody = "";

@@ -1,0 +1,34 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+
+namespace WorkTime.Tests
+{
+    /// <summary>Runs the start program on a fresh device folder with the given commands, as a person would.</summary>
+    public class Device : IDisposable
+    {
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "worktime-test-" + Guid.NewGuid().ToString("N"));
+
+        public string Run(params string[] commands)
+        {
+            var bin = AppDomain.CurrentDomain.BaseDirectory;
+            var psi = new ProcessStartInfo("mono", Path.Combine(bin, "WorkTimeStart.exe"))
+            {
+                RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, WorkingDirectory = bin,
+                StandardOutputEncoding = System.Text.Encoding.UTF8,
+            };
+            psi.EnvironmentVariables["WORKTIME_DEVICE"] = Folder;
+            using (var p = Process.Start(psi))
+            {
+                var output = p.StandardOutput.ReadToEndAsync();
+                foreach (var c in commands) p.StandardInput.WriteLine(c);
+                p.StandardInput.WriteLine("quit");
+                p.StandardInput.Close();
+                if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(output.Result); }
+                return output.Result;
+            }
+        }
+
+        public void Dispose() { try { Directory.Delete(Folder, true); } catch { } }
+    }
+}
