@@ -75,12 +75,13 @@ namespace StandIn
             }
         }
 
-        static bool Idle() { lock (queue) return !busy && !queue.Any(q => q.Key <= DateTime.Now.AddMilliseconds(20)); }
+        static bool Idle() { lock (queue) return !busy && !queue.Any(q => q.Key <= DateTime.Now.AddMilliseconds(1500)); }
 
-        /// <summary>Waits until the UI queue has nothing due and stays so for a moment.</summary>
+        /// <summary>Waits (10 s at most) until the UI queue has nothing due within 1.5 s and stays so for a moment.</summary>
         public static void WaitIdle()
         {
-            for (int calm = 0; calm < 3 && !stopped;) { Thread.Sleep(20); calm = Idle() ? calm + 1 : 0; }
+            var end = DateTime.Now.AddSeconds(10);
+            for (int calm = 0; calm < 3 && !stopped && DateTime.Now < end;) { Thread.Sleep(20); calm = Idle() ? calm + 1 : 0; }
         }
 
         public static void Boot(Assembly app)
