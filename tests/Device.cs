@@ -7,6 +7,12 @@ namespace WorkTime.Tests
     /// <summary>Runs the start program on a fresh device folder with the given commands, as a person would.</summary>
     public class Device : IDisposable
     {
+        /// <summary>Through the permission wizard, all granted, to the main screen.</summary>
+        public static readonly string[] ToMain = { "tap ButtonPermissionWizardNext", "tap ButtonPermissionWizardNext", "allow", "tap ButtonPermissionWizardNext", "allow",
+            "tap ButtonPermissionWizardNext", "allow", "tap ButtonPermissionWizardNext", "wait 1500" };
+
+        public string Main(params string[] commands) => Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(ToMain, commands)));
+
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "worktime-test-" + Guid.NewGuid().ToString("N"));
 
         public string Run(params string[] commands)
