@@ -219,7 +219,7 @@ namespace StandIn
                     if (Overlays.Count == 0 && nav != null && nav.Menu.Items.Any(i => ResName(i.ItemId) == a1)) { nav.Select(a1); break; }
                     Find(a1).PerformClick(); break;
                 case "hold": Find(a1).PerformLongClick(); break;
-                case "type": ((TextView)Find(a1)).Text = line.Substring(line.IndexOf(a1) + a1.Length).Trim(); break;
+                case "type": ((TextView)Find(a1)).Text = line.Substring(line.IndexOf(a1) + a1.Length).Trim().Replace("\\n", "\n"); break;
                 case "enter": Find(a1).Key(Keycode.Enter); break;
                 case "item": List(a1).ClickItem(int.Parse(rest)); break;
                 case "holditem": List(a1).LongClickItem(int.Parse(rest)); break;

@@ -24,6 +24,7 @@ namespace WorkTime.Tests
                 StandardOutputEncoding = System.Text.Encoding.UTF8,
             };
             psi.EnvironmentVariables["WORKTIME_DEVICE"] = Folder;
+            psi.EnvironmentVariables["HOME"] = Folder; // Mono reads HOME once at start-up; the app's database (Personal folder) lives under it
             using (var p = Process.Start(psi))
             {
                 var output = p.StandardOutput.ReadToEndAsync();
