@@ -94,7 +94,6 @@ namespace StandIn
             Directory.CreateDirectory(Root);
             System.Globalization.CultureInfo.DefaultThreadCurrentCulture = System.Globalization.CultureInfo.DefaultThreadCurrentUICulture = new System.Globalization.CultureInfo("ru-RU");
             Thread.CurrentThread.CurrentCulture = Thread.CurrentThread.CurrentUICulture = new System.Globalization.CultureInfo("ru-RU");
-            Environment.SetEnvironmentVariable("HOME", Root);
             var props = Path.Combine(Root, "device.properties");
             if (!File.Exists(props))
                 File.WriteAllLines(props, new[] { "ro.serialno=WT" + new Random().Next(100000, 999999), "android_id=" + Guid.NewGuid().ToString("N").Substring(0, 16), "device=kiosk", "timezone=" + TimeZoneInfo.Local.Id });
