@@ -288,7 +288,7 @@ namespace Android.App
                 if (resumed) StandInPause();
                 OnStop(); OnDestroy();
                 Device.Stack.Remove(this);
-                if (Device.Stack.Count == 0) { Device.Stop(); return; }
+                if (Device.Stack.Count == 0) { Device.Post(() => { if (Device.Stack.Count == 0) Device.Stop(); }); return; } // unless it started another
                 if (top && !Device.AtHome) { Device.Top.StandInRestart(); Device.Top.StandInResume(); }
             });
         }

@@ -195,7 +195,8 @@ namespace StandIn
         static View Find(string id)
         {
             if (TopWindow is PopupMenu pm) return null;
-            var v = TopView?.All().FirstOrDefault(x => x.Visibility == ViewStates.Visible && x.IdName == id && x.Shown);
+            var v = int.TryParse(id, out int n) ? TopView?.All().OfType<EditText>().Where(x => x.IdName == null && x.Shown).ElementAtOrDefault(n - 1) // an edit field without id: its number
+                : TopView?.All().FirstOrDefault(x => x.Visibility == ViewStates.Visible && x.IdName == id && x.Shown);
             if (v == null) throw new Exception("no view " + id);
             return v;
         }
@@ -270,7 +271,7 @@ namespace StandIn
                     Print(indent + "  " + (i + 1) + ": " + string.Join(" | ", lv.Row(i).All().Where(x => x.Shown && x is TextView t && !string.IsNullOrEmpty(t.Text)).Select(x => ((TextView)x).Text.Replace("\n", " ").Replace("\r", ""))) + (lv.CheckedItemPosition == i ? " *" : ""));
                 return;
             }
-            if (v.IdName != null || (v is TextView tv && !string.IsNullOrEmpty(tv.Text)))
+            if (v.IdName != null || (v is TextView tv && !string.IsNullOrEmpty(tv.Text)) || v is EditText)
                 Print(indent + (v.IdName ?? "-") + " " + v.GetType().Name + v.Describe() + (v.Enabled ? "" : " disabled"));
             if (v is ViewGroup g) foreach (var c in g.Children) Dump(c, indent);
         }

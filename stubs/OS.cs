@@ -34,7 +34,7 @@ namespace Android.OS
             public string Tag { get; }
             public bool IsHeld { get; private set; }
             internal WakeLock(WakeLockFlags flags, string tag) { Flags = flags; Tag = tag; }
-            public void Acquire() => IsHeld = true;
+            public void Acquire() { IsHeld = true; StandIn.Device.Print("wake lock: " + Tag + " (" + Flags + ")"); }
             public void Release() => IsHeld = false;
         }
     }

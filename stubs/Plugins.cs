@@ -33,17 +33,28 @@ namespace Plugin.Permissions
         /// <summary>Already completed: the app reads .Result on the UI thread.</summary>
         public Task<PermissionStatus> CheckPermissionStatusAsync(Permission permission) => Task.FromResult(Status(permission));
 
-        /// <summary>Asks the device for what is not granted yet and completes with the user's answer.</summary>
+        const int RequestCode = 24;
+        TaskCompletionSource<bool> pending;
+
+        /// <summary>Asks for what is not granted yet through the current activity; completes when the activity
+        /// hands the answer on to OnRequestPermissionsResult.</summary>
         public async Task<Dictionary<Permission, PermissionStatus>> RequestPermissionsAsync(params Permission[] permissions)
         {
             var missing = permissions.SelectMany(Names).Distinct().Where(n => !Device.IsGranted(n)).ToArray();
-            if (missing.Length > 0) await Device.RequestPermissions(missing);
+            if (missing.Length > 0)
+            {
+                pending = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+                Android.Support.V4.App.ActivityCompat.RequestPermissions(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity, missing, RequestCode);
+                await pending.Task;
+            }
             return permissions.Distinct().ToDictionary(p => p, Status);
         }
 
-        /// <summary>The activity's permission result. Requests made here complete from the device's own
-        /// answer (the grants it keeps), so no request waits on this callback.</summary>
-        public void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults) { }
+        /// <summary>The activity's permission result, which ends the request made above.</summary>
+        public void OnRequestPermissionsResult(int requestCode, string[] permissions, Android.Content.PM.Permission[] grantResults)
+        {
+            if (requestCode == RequestCode) pending?.TrySetResult(true);
+        }
     }
 }
 
