@@ -8,7 +8,7 @@ namespace WorkTime.Tests
     public class Device : IDisposable
     {
         /// <summary>Through the permission wizard, all granted, to the main screen.</summary>
-        public static readonly string[] ToMain = { "tap ButtonPermissionWizardNext", "tap ButtonPermissionWizardNext", "allow", "tap ButtonPermissionWizardNext", "allow",
+        public static readonly string[] ToMain = { "tap ButtonPermissionWizardNext", "allow", "tap ButtonPermissionWizardNext", "allow",
             "tap ButtonPermissionWizardNext", "allow", "tap ButtonPermissionWizardNext", "wait 1500" };
 
         public string Main(params string[] commands) => Run(System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(ToMain, commands)));
@@ -24,7 +24,6 @@ namespace WorkTime.Tests
                 StandardOutputEncoding = System.Text.Encoding.UTF8,
             };
             psi.EnvironmentVariables["WORKTIME_DEVICE"] = Folder;
-            psi.EnvironmentVariables["HOME"] = Folder; // Mono reads HOME once at start-up; the app's database (Personal folder) lives under it
             using (var p = Process.Start(psi))
             {
                 var output = p.StandardOutput.ReadToEndAsync();
