@@ -106,10 +106,13 @@ namespace ZXing.Mobile
         void Loop()
         {
             var last = DateTime.MinValue;
+            bool open = false;
             while (loop == Thread.CurrentThread)
             {
                 Thread.Sleep(FrameDelay);
-                if (loop != Thread.CurrentThread || !CameraOpen) continue;
+                if (loop != Thread.CurrentThread || !CameraOpen) { open = false; continue; }
+                if (!open) Device.Print("camera: " + (options.UseFrontCameraIfAvailable ? "front" : "back")); // the preview comes on
+                open = true;
                 var frame = Frame(out string code);
                 Result result = null;
                 if (wantImage) { wantImage = false; result = new Result("CurrentImage", frame); }

@@ -108,6 +108,7 @@ namespace Android.Support.V4.App
         void Detach(Fragment f)
         {
             if (!In(f.Id).Remove(f)) return;
+            f.ChildFragmentManager.Fragments.ToList().ForEach(f.ChildFragmentManager.Detach); // a fragment's own fragments go with it
             f.OnPause(); f.OnStop(); f.OnDestroyView();
             if (f.View != null) f.View.Parent?.RemoveView(f.View);
             f.View = null;

@@ -24,6 +24,7 @@ namespace WorkTime.Tests
                 StandardOutputEncoding = System.Text.Encoding.UTF8,
             };
             psi.EnvironmentVariables["WORKTIME_DEVICE"] = Folder;
+            psi.EnvironmentVariables["HOME"] = Folder; // Mono reads the Personal folder (the app's database) from HOME at start
             using (var p = Process.Start(psi))
             {
                 var output = p.StandardOutput.ReadToEndAsync();
