@@ -43,5 +43,21 @@ namespace WorkTime.Tests
                 Assert.Equal("FF-D8", System.BitConverter.ToString((byte[])row[2], 0, 2)); // the frame as a JPEG
             }
         }
+
+        [Fact]
+        public void NfcTagRegistersItsWorkerOrFillsTheStaffField()
+        {
+            using (var d = new Device())
+            {
+                // NFC off: the tag registers nothing
+                var o = d.Main("tap nav_settings", "type editTextUserName Иванов Пётр,04a1ff", "tap buttonAddRow", "tap buttonSaveUser", "wait 1500", "nfc 04A1FF", "screen");
+                Assert.Contains("Иванов Пётр", o);
+                Assert.DoesNotMatch(@"Иванов Пётр \| \d\d:\d\d", o);
+                o = d.Run("wait 1500", "tap nav_prefer", "pref RegistrationSets", "pref NFCEnable", "back", "back", "wait 1500", "nfc 04A1FF", "screen",
+                    "tap nav_settings", "type editTextUserName Петров,123", "nfc 0BADC0DE", "screen");
+                Assert.Matches(@"Иванов Пётр \| \d\d:\d\d", o);
+                Assert.Contains("editTextUserName EditText \"Петров;0badc0de\"", o);
+            }
+        }
     }
 }
