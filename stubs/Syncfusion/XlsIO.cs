@@ -140,12 +140,12 @@ namespace Syncfusion.XlsIO
         }
         public string Name { get => _xl.Name; set => _xl.Name = value; }
         public IRange Range => new Range(_xl.Range(1, 1, XLHelper.MaxRowNumber, XLHelper.MaxColumnNumber));
-        // An empty sheet's used range is A1, so its Rows and Columns have one item (SaveReport's Columns[5] then
-        // throws, and the app reads the null report as "no records in the period").
+        // An empty sheet has no used range: UsedRange falls back to A1, while Rows and Columns are empty arrays
+        // as in XlsIO (SaveReport's Rows[0] then throws, and the app reads the null report as "no records").
         IXLRange Used => _xl.RangeUsed() ?? _xl.Range("A1");
         public IRange UsedRange => new Range(Used);
-        public IRange[] Rows { get { var u = Used.RangeAddress; return Enumerable.Range(1, u.LastAddress.RowNumber).Select(r => (IRange)new Range(_xl.Range(r, 1, r, u.LastAddress.ColumnNumber))).ToArray(); } }
-        public IRange[] Columns { get { var u = Used.RangeAddress; return Enumerable.Range(1, u.LastAddress.ColumnNumber).Select(c => (IRange)new Range(_xl.Range(1, c, u.LastAddress.RowNumber, c))).ToArray(); } }
+        public IRange[] Rows { get { if (_xl.RangeUsed() == null) return new IRange[0]; var u = Used.RangeAddress; return Enumerable.Range(1, u.LastAddress.RowNumber).Select(r => (IRange)new Range(_xl.Range(r, 1, r, u.LastAddress.ColumnNumber))).ToArray(); } }
+        public IRange[] Columns { get { if (_xl.RangeUsed() == null) return new IRange[0]; var u = Used.RangeAddress; return Enumerable.Range(1, u.LastAddress.ColumnNumber).Select(c => (IRange)new Range(_xl.Range(1, c, u.LastAddress.RowNumber, c))).ToArray(); } }
         public HyperLinks HyperLinks { get; }
         public Pictures Pictures { get; }
         public Shapes Shapes { get; }
