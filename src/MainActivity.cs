@@ -191,6 +191,7 @@ namespace WorkTime
             Window.AddFlags(WindowManagerFlags.Fullscreen);
 
 
+            App.CurrentHost = Android.OS.Build.Device;
             StaticVoids.InitParams();
 
             // Almost everything else depends on both storage permissions: scanner setup, the
@@ -211,7 +212,6 @@ namespace WorkTime
                 CreateFiles();
 
                 StaticVoids.InitIp();
-                App.CurrentHost = Android.OS.Build.Device;
               
 
                 App.navigationView = FindViewById<NavigationView>(Resource.Id.nav_view);
