@@ -17,6 +17,8 @@ class Program
             psi.EnvironmentVariables["HOME"] = psi.EnvironmentVariables["WORKTIME_DEVICE"] = root;
             using (var p = Process.Start(psi)) { p.WaitForExit(); return p.ExitCode; }
         }
-        return StandIn.Device.Run(typeof(WorkTime.App).Assembly, Console.In);
+        // Threads the app leaves running (the web server's) must not keep the process after quit.
+        Environment.Exit(StandIn.Device.Run(typeof(WorkTime.App).Assembly, Console.In));
+        return 0;
     }
 }

@@ -13,12 +13,11 @@ namespace WorkTime
     // rows of that period as XML (the same report FTPSender uploads).
     public static class HttpServer
     {
-        // When true the photos go into the report as base64 text, otherwise they are left out.
+        // When true the photos go into the report (base64), otherwise they are left out.
         public static bool WithPhoto = false;
 
         static bool _serving = false;
         static readonly object _lock = new object();
-        static readonly string[] DateFormats = { "dd.MM.yyyy", "yyyy-MM-dd" };
 
         public static void StartServer()
         {
@@ -53,16 +52,16 @@ namespace WorkTime
         static void Answer(HttpListenerContext context)
         {
             var q = context.Request.QueryString;
-            string from = (q["from"] ?? "").Trim(), to = (q["to"] ?? "").Trim();
-            if (from == "" && to == "")
+            string from = q["from"], to = q["to"];
+            if (from == null && to == null)
                 Send(context, 200, "text/html", FormPage());
             else if (App.WebPassword != "" && (q["password"] ?? "").Trim() != App.WebPassword)
                 Send(context, 403, "text/plain", "Доступ запрещен: неверный пароль.");
-            else if (!DateTime.TryParseExact(from == "" ? to : from, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime start)
-                || !DateTime.TryParseExact(to == "" ? from : to, DateFormats, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime end))
-                Send(context, 400, "text/plain", "Неверный формат даты, нужен дд.мм.гггг или гггг-мм-дд.");
+            else if (!DateTime.TryParseExact((from ?? "").Trim(), "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime start)
+                || !DateTime.TryParseExact((to ?? "").Trim(), "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime end))
+                Send(context, 400, "text/plain", "Неверный формат даты, нужен дд.мм.гггг.");
             else
-                Send(context, 200, "text/xml", DataTableToXML(MakeReport(start, end, q["photo"] == "1")));
+                Send(context, 200, "text/xml", DataTableToXML(MakeReport(start, end)));
         }
 
         static string FormPage()
@@ -71,7 +70,6 @@ namespace WorkTime
             return "<!DOCTYPE html><html><head><meta charset=\"utf-8\"><title>Регистратор рабочего времени</title></head><body>"
                 + "<h3>Отчет регистратора «" + WebUtility.HtmlEncode(App.DeviceName) + "»</h3><form method=\"get\">"
                 + "<p>С <input name=\"from\" value=\"" + today + "\"> по <input name=\"to\" value=\"" + today + "\"> (дд.мм.гггг)</p>"
-                + "<p><label><input type=\"checkbox\" name=\"photo\" value=\"1\"> с фотографиями</label></p>"
                 + (App.WebPassword != "" ? "<p>Пароль <input type=\"password\" name=\"password\"></p>" : "")
                 + "<p><input type=\"submit\" value=\"Получить отчет\"></p></form></body></html>";
         }
@@ -86,10 +84,8 @@ namespace WorkTime
             context.Response.OutputStream.Close();
         }
 
-        public static DataTable MakeReport(DateTime start, DateTime end) { return MakeReport(start, end, WithPhoto); }
-
         // TimeSheet rows of the period, with the same bounds as StaticVoids.SaveReport.
-        internal static DataTable MakeReport(DateTime start, DateTime end, bool withPhoto)
+        public static DataTable MakeReport(DateTime start, DateTime end)
         {
             DataTable table = new DataTable("TimeSheet");
             try
@@ -106,21 +102,10 @@ namespace WorkTime
                     }
                 }
 
-                foreach (string name in new[] { "PhotoStart", "PhotoEnd" })
-                {
-                    if (!table.Columns.Contains(name)) continue;
-                    if (withPhoto)
-                    {
-                        int ordinal = table.Columns[name].Ordinal;
-                        DataColumn text = table.Columns.Add(name + "_base64", typeof(string));
-                        foreach (DataRow row in table.Rows)
-                            if (row[name] is byte[] bytes) row[text] = Convert.ToBase64String(bytes);
-                        table.Columns.Remove(name);
-                        text.ColumnName = name;
-                        text.SetOrdinal(ordinal);
-                    }
-                    else table.Columns.Remove(name);
-                }
+                // WriteXml writes the photos' bytes as base64.
+                if (!WithPhoto)
+                    foreach (string name in new[] { "PhotoStart", "PhotoEnd" })
+                        if (table.Columns.Contains(name)) table.Columns.Remove(name);
             }
             catch (Exception ex) { StaticVoids.SaveLog("Error make report xml: " + ex.Message.Trim().Replace("\r\n", " ")); }
             return table;
@@ -128,7 +113,6 @@ namespace WorkTime
 
         public static string DataTableToXML(DataTable table)
         {
-            if (string.IsNullOrEmpty(table.TableName)) table.TableName = "TimeSheet";
             using (StringWriter writer = new StringWriter())
             {
                 table.WriteXml(writer, XmlWriteMode.IgnoreSchema);

@@ -8,7 +8,8 @@ namespace StandIn
 {
     public static class LicenceServer
     {
-        public const string Prefix = "http://localhost:43733/";
+        // On the host and port of $WORKTIME_ACTADR when set, so each device can have its own.
+        public static readonly string Prefix = System.Environment.GetEnvironmentVariable("WORKTIME_ACTADR") is string a ? new System.Uri(a).GetLeftPart(System.UriPartial.Authority) + "/" : "http://localhost:43733/";
         static HttpListener listener;
 
         public static void Start()

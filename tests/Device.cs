@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 
 namespace WorkTime.Tests
 {
@@ -36,6 +37,30 @@ namespace WorkTime.Tests
             }
         }
 
-        public void Dispose() { try { Directory.Delete(Folder, true); } catch { } }
+        /// <summary>Interactive run with Env added (started by the first call, ended by Dispose): hands the device the commands,
+        /// waits until it has done them and returns what they printed, so the test can act between steps.</summary>
+        public string Step(params string[] commands)
+        {
+            if (live == null)
+            {
+                var psi = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WorkTimeStart.exe"))
+                    { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = System.Text.Encoding.UTF8 };
+                psi.EnvironmentVariables["WORKTIME_DEVICE"] = psi.EnvironmentVariables["HOME"] = Folder;
+                foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;
+                live = Process.Start(psi);
+            }
+            foreach (var c in commands.Concat(new[] { "step-done" })) live.StandardInput.WriteLine(c); // no command: the device says so when it gets there
+            var o = new System.Text.StringBuilder();
+            for (string l; (l = live.StandardOutput.ReadLine()) != null && l != "error: unknown command step-done";) o.AppendLine(l);
+            return o.ToString();
+        }
+        public readonly System.Collections.Generic.Dictionary<string, string> Env = new System.Collections.Generic.Dictionary<string, string>();
+        Process live;
+
+        public void Dispose()
+        {
+            if (live != null) { live.StandardInput.WriteLine("quit"); if (!live.WaitForExit(30000)) live.Kill(); live.Dispose(); }
+            try { Directory.Delete(Folder, true); } catch { }
+        }
     }
 }
