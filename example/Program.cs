@@ -17,6 +17,9 @@ class Program
             psi.EnvironmentVariables["HOME"] = psi.EnvironmentVariables["WORKTIME_DEVICE"] = root;
             using (var p = Process.Start(psi)) { p.WaitForExit(); return p.ExitCode; }
         }
-        return StandIn.Device.Run(typeof(WorkTime.App).Assembly, Console.In);
+        // When the device stops, its process ends with it, as Android ends an app's process: threads the app left
+        // running (a mail checker, a web server) do not keep it alive.
+        Environment.Exit(StandIn.Device.Run(typeof(WorkTime.App).Assembly, Console.In));
+        return 0;
     }
 }

@@ -15,6 +15,9 @@ namespace WorkTime.Tests
 
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "worktime-test-" + Guid.NewGuid().ToString("N"));
 
+        /// <summary>Runs after the commands are handed to the device and before "quit", while the device goes on running.</summary>
+        public Action Meanwhile;
+
         public string Run(params string[] commands)
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
@@ -29,6 +32,7 @@ namespace WorkTime.Tests
             {
                 var output = p.StandardOutput.ReadToEndAsync();
                 foreach (var c in commands) p.StandardInput.WriteLine(c);
+                Meanwhile?.Invoke();
                 p.StandardInput.WriteLine("quit");
                 p.StandardInput.Close();
                 if (!p.WaitForExit(120000)) { p.Kill(); throw new TimeoutException(output.Result); }
