@@ -17,7 +17,8 @@ class Program
             psi.EnvironmentVariables["HOME"] = psi.EnvironmentVariables["WORKTIME_DEVICE"] = root;
             using (var p = Process.Start(psi)) { p.WaitForExit(); return p.ExitCode; }
         }
-        // Threads the app leaves running (the web server's) must not keep the process after quit.
+        // When the device stops, its process ends with it, as Android ends an app's process: threads the app left
+        // running (a mail checker, a web server) do not keep it alive.
         Environment.Exit(StandIn.Device.Run(typeof(WorkTime.App).Assembly, Console.In));
         return 0;
     }
