@@ -188,7 +188,7 @@ namespace Android.Support.V7.App
     public class AlertDialog : Android.App.Dialog
     {
         public AlertDialog(Context c) : base(c) { }
-        public new class Builder : Android.App.AlertDialog.Builder { public Builder(Context c) : base(c) { } }
+        public class Builder : Android.App.AlertDialog.Builder { public Builder(Context c) : base(c) { } }
     }
 }
 
