@@ -19,7 +19,8 @@ namespace WorkTime.Tests
         /// <summary>Runs after the commands are handed to the device and before "quit", while the device goes on running.</summary>
         public Action Meanwhile;
 
-        public string Run(params string[] commands)
+        /// <summary>Starts the start program on this device folder, with Env added.</summary>
+        Process Start()
         {
             var bin = AppDomain.CurrentDomain.BaseDirectory;
             var psi = new ProcessStartInfo("mono", Path.Combine(bin, "WorkTimeStart.exe"))
@@ -29,7 +30,13 @@ namespace WorkTime.Tests
             };
             psi.EnvironmentVariables["WORKTIME_DEVICE"] = Folder;
             psi.EnvironmentVariables["HOME"] = Folder; // Mono reads HOME (the app's Personal folder, its database) once at start
-            using (var p = Process.Start(psi))
+            foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;
+            return Process.Start(psi);
+        }
+
+        public string Run(params string[] commands)
+        {
+            using (var p = Start())
             {
                 var output = p.StandardOutput.ReadToEndAsync();
                 foreach (var c in commands) p.StandardInput.WriteLine(c);
@@ -41,18 +48,11 @@ namespace WorkTime.Tests
             }
         }
 
-        /// <summary>Interactive run with Env added (started by the first call, ended by Dispose): hands the device the commands,
+        /// <summary>Interactive run (started by the first call, ended by Dispose): hands the device the commands,
         /// waits until it has done them and returns what they printed, so the test can act between steps.</summary>
         public string Step(params string[] commands)
         {
-            if (live == null)
-            {
-                var psi = new ProcessStartInfo("mono", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WorkTimeStart.exe"))
-                    { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false, StandardOutputEncoding = System.Text.Encoding.UTF8 };
-                psi.EnvironmentVariables["WORKTIME_DEVICE"] = psi.EnvironmentVariables["HOME"] = Folder;
-                foreach (var e in Env) psi.EnvironmentVariables[e.Key] = e.Value;
-                live = Process.Start(psi);
-            }
+            if (live == null) live = Start();
             foreach (var c in commands.Concat(new[] { "step-done" })) live.StandardInput.WriteLine(c); // no command: the device says so when it gets there
             var o = new System.Text.StringBuilder();
             for (string l; (l = live.StandardOutput.ReadLine()) != null && l != "error: unknown command step-done";) o.AppendLine(l);
