@@ -61,7 +61,10 @@ namespace WorkTime
                 || !DateTime.TryParseExact((to ?? "").Trim(), "dd.MM.yyyy", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime end))
                 Send(context, 400, "text/plain", "Неверный формат даты, нужен дд.мм.гггг.");
             else
+            {
+                WithPhoto = false; // the page offers no photos; FTPSender sets it for its own report
                 Send(context, 200, "text/xml", DataTableToXML(MakeReport(start, end)));
+            }
         }
 
         static string FormPage()

@@ -58,12 +58,26 @@ namespace WorkTime.Tests
             for (string l; (l = live.StandardOutput.ReadLine()) != null && l != "error: unknown command step-done";) o.AppendLine(l);
             return o.ToString();
         }
+        /// <summary>Asks again until the answer is true (an exception counts as false), for two minutes at most.</summary>
+        public static bool Until(Func<bool> done)
+        {
+            for (var end = DateTime.Now.AddMinutes(2); DateTime.Now < end; System.Threading.Thread.Sleep(300))
+                try { if (done()) return true; } catch { }
+            return false;
+        }
+
         public readonly System.Collections.Generic.Dictionary<string, string> Env = new System.Collections.Generic.Dictionary<string, string>();
         Process live;
 
+        /// <summary>Ends the interactive run, as "quit" does.</summary>
+        public void Stop()
+        {
+            if (live != null) { live.StandardInput.WriteLine("quit"); if (!live.WaitForExit(30000)) live.Kill(); live.Dispose(); live = null; }
+        }
+
         public void Dispose()
         {
-            if (live != null) { live.StandardInput.WriteLine("quit"); if (!live.WaitForExit(30000)) live.Kill(); live.Dispose(); }
+            Stop();
             try { Directory.Delete(Folder, true); } catch { }
         }
     }

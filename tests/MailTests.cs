@@ -122,8 +122,15 @@ namespace WorkTime.Tests
         {
             using (var d = new Device())
             {
-                var o = d.Main(Settings.Concat(new[] { "pref CheckEmailButton", "wait 3000" }).ToArray());
-                Assert.Contains("toast: Письмо успешно отправлено и получено", o);
+                const string Sent = "toast: Письмо успешно отправлено и получено";
+                var o = d.Step(Device.ToMain.Concat(Settings).ToArray());
+                // The code searches the inbox once, right after sending: when delivery is slower it says it failed, so press again.
+                for (int i = 0; i < 5 && !o.Contains(Sent); i++)
+                {
+                    o = d.Step("pref CheckEmailButton");
+                    Assert.True(Device.Until(() => (o += d.Step("wait 300")).Contains(Sent) || o.Contains(Failed)));
+                }
+                Assert.Contains(Sent, o);
                 Assert.Contains(" - проверка настроек - ", Imap("app", f => f.Fetch(0, -1, MessageSummaryItems.Envelope | MessageSummaryItems.Flags)
                     .Single(s => s.Flags.Value.HasFlag(MessageFlags.Seen)).Envelope.Subject));
             }

@@ -1,4 +1,6 @@
 using System;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using Xunit;
@@ -46,6 +48,13 @@ namespace WorkTime.Tests
                 Assert.Equal("ConnectFailure", Fetch(""));
                 d.Step("pref WebServerEnable", "wait 500");
                 Assert.Contains("<UserName>Тестовый Сотрудник 1</UserName>", Fetch(period + "&password=pw"));
+                // An FTP upload in XML carries the photos; the web report after it still has none.
+                string name = "w" + Guid.NewGuid().ToString("N").Substring(0, 8);
+                FtpTests.Server();
+                d.Step(new[] { "pref CameraSets", "pref GetPhoto", "back" }.Concat(FtpTests.Setup(name)).Concat(FtpTests.Ftp("pref FTPXMLFormat"))
+                    .Concat(new[] { "item listviewWorkers 3", "tap ButtonOUT" }).ToArray());
+                Assert.True(Device.Until(() => File.ReadAllText(Directory.GetFiles(FtpTests.Dir, "*_" + name + "_*.xml").Single()).Contains("<PhotoEnd>")));
+                Assert.DoesNotContain("<Photo", Fetch(period + "&password=pw"));
             }
         }
     }
