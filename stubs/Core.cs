@@ -64,7 +64,6 @@ namespace Android.Content
     public interface IDialogInterfaceOnCancelListener { void OnCancel(IDialogInterface dialog); }
     public interface IDialogInterfaceOnShowListener { void OnShow(IDialogInterface dialog); }
     public class DialogClickEventArgs : EventArgs { public int Which { get; set; } }
-    public interface IParcelable { }
 
     public class Intent : Java.Lang.Object
     {
@@ -86,7 +85,6 @@ namespace Android.Content
         public Intent PutExtra(string key, string value) { extras[key] = value; return this; }
         public byte[] GetByteArrayExtra(string key) => extras.TryGetValue(key, out var v) ? v as byte[] : null;
         public Java.Lang.Object GetParcelableExtra(string key) => extras.TryGetValue(key, out var v) ? v as Java.Lang.Object : null;
-        public string GetStringExtra(string key) => extras.TryGetValue(key, out var v) ? v as string : null;
     }
 
     public class IntentFilter : Java.Lang.Object
@@ -104,14 +102,12 @@ namespace Android.Content
         public Res.Resources Resources => Res.Resources.Instance;
         public Res.AssetManager Assets => Res.AssetManager.Instance;
         public ContentResolver ContentResolver { get; } = new ContentResolver();
-        public Context ApplicationContext => Android.App.Application.Context;
         public string GetString(int id) => Resources.GetString(id);
         public Java.Lang.Object GetSystemService(string name) =>
             name == PowerService ? new Android.OS.PowerManager() : name == LocationService ? new Android.Locations.LocationManager()
             : name == InputMethodService ? new Android.Views.InputMethods.InputMethodManager() : (Java.Lang.Object)null;
         public virtual void StartActivity(Intent intent) => Android.App.Activity.Start(intent);
         public virtual void StartActivity(Type type) => StartActivity(new Intent(this, type));
-        public virtual Java.IO.File FilesDir => new Java.IO.File(Path.Combine(Device.Root, "files"));
     }
 
     public interface ISharedPreferencesOnSharedPreferenceChangeListener { void OnSharedPreferenceChanged(ISharedPreferences prefs, string key); }
@@ -348,7 +344,6 @@ namespace Android.App
         IDialogInterfaceOnCancelListener cancelListener;
         IDialogInterfaceOnShowListener showListener;
         public event EventHandler CancelEvent;
-        public event EventHandler DismissEvent;
         public Window Window { get; } = new Window();
         public bool IsShowing => Device.Overlays.Contains(this);
         protected Context context;
@@ -361,7 +356,7 @@ namespace Android.App
             Device.Print("dialog: " + Title);
             showListener?.OnShow(this);
         }
-        public void Dismiss() => Device.RunOnUi(() => { if (Device.Overlays.Remove(this)) DismissEvent?.Invoke(this, EventArgs.Empty); });
+        public void Dismiss() => Device.RunOnUi(() => Device.Overlays.Remove(this));
         public void Cancel()
         {
             if (!cancelable) return;
@@ -431,7 +426,6 @@ namespace Android.App
             public Builder SetNegativeButton(string t, EventHandler<DialogClickEventArgs> h) { d.Button(-2, t, h); return this; }
             public Builder SetNeutralButton(int id, EventHandler<DialogClickEventArgs> h) => SetNeutralButton(c.GetString(id), h);
             public Builder SetNeutralButton(string t, EventHandler<DialogClickEventArgs> h) { d.Button(-3, t, h); return this; }
-            public Builder SetItems(string[] items, EventHandler<DialogClickEventArgs> h) { d.items = items; d.itemClick = (s, e) => { h(s, e); d.Dismiss(); }; return this; }
             public Builder SetSingleChoiceItems(string[] items, int check, EventHandler<DialogClickEventArgs> h) { d.items = items; d.checkedItem = check; d.itemClick = h; return this; }
             public AlertDialog Create() => d;
             public AlertDialog Show() { d.Show(); return d; }

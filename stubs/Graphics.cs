@@ -33,8 +33,7 @@ namespace Android.Graphics
     public sealed class Typeface : Java.Lang.Object
     {
         public static readonly Typeface Default = new Typeface(false), DefaultBold = new Typeface(true);
-        public bool IsBold { get; }
-        Typeface(bool bold) { IsBold = bold; }
+        Typeface(bool bold) { }
     }
 
     public static class PorterDuff { public enum Mode { Multiply } }
@@ -157,8 +156,6 @@ namespace Android.Graphics.Drawables
 {
     public class Drawable : Java.Lang.Object
     {
-        public Color? ColorFilter { get; private set; }
-        public PorterDuff.Mode ColorFilterMode { get; private set; }
-        public void SetColorFilter(Color color, PorterDuff.Mode mode) { ColorFilter = color; ColorFilterMode = mode; }
+        public void SetColorFilter(Color color, PorterDuff.Mode mode) { }
     }
 }

@@ -10,9 +10,7 @@ namespace Android.Nfc
 {
     public class Tag : Java.Lang.Object
     {
-        readonly byte[] id;
-        internal Tag(byte[] id) { this.id = id; }
-        public byte[] GetId() => (byte[])id.Clone();
+        internal Tag(byte[] id) { }
     }
 
     public class NfcAdapter : Java.Lang.Object

@@ -32,10 +32,8 @@ namespace Android.OS
         {
             public WakeLockFlags Flags { get; }
             public string Tag { get; }
-            public bool IsHeld { get; private set; }
             internal WakeLock(WakeLockFlags flags, string tag) { Flags = flags; Tag = tag; }
-            public void Acquire() { IsHeld = true; StandIn.Device.Print("wake lock: " + Tag + " (" + Flags + ")"); }
-            public void Release() => IsHeld = false;
+            public void Acquire() { StandIn.Device.Print("wake lock: " + Tag + " (" + Flags + ")"); }
         }
     }
 }

@@ -26,8 +26,6 @@ namespace Android.Support.V4.App
         public FragmentManager FragmentManager { get; internal set; }
         FragmentManager child;
         public FragmentManager ChildFragmentManager => child ?? (child = new FragmentManager(Activity, this));
-        public bool IsAdded => Activity != null;
-        public bool IsVisible => IsAdded && View != null && View.Shown;
         public string GetString(int id) => Activity.GetString(id);
         public virtual void OnCreate(Bundle savedInstanceState) { }
         public virtual View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState) => null;
@@ -52,7 +50,6 @@ namespace Android.Support.V4.App
         public FragmentTransaction Remove(Fragment f) { ops.Add(() => fm.Remove(f)); return this; }
         public FragmentTransaction AddToBackStack(string name) { back = true; return this; }
         public int Commit() { fm.pending.Add(() => ops.ForEach(o => o())); Device.Post(fm.ExecutePendingTransactionsVoid); return 0; }
-        public int CommitAllowingStateLoss() => Commit();
     }
 
     /// <summary>Fragments in containers of the activity's views; Back pops the last transaction
@@ -66,7 +63,6 @@ namespace Android.Support.V4.App
         readonly Stack<Action> backStack = new Stack<Action>();
         internal FragmentManager(Android.App.Activity a, Fragment parent = null) { activity = a; this.parent = parent; }
         public FragmentTransaction BeginTransaction() => new FragmentTransaction(this);
-        public int BackStackEntryCount => backStack.Count;
         public IList<Fragment> Fragments => shown.Values.SelectMany(l => l).ToList();
         internal void ExecutePendingTransactionsVoid() => ExecutePendingTransactions();
         public bool ExecutePendingTransactions()
@@ -163,7 +159,6 @@ namespace Android.Support.V4.Widget
     {
         public DrawerLayout(Context c) : base(c) { }
         public void CloseDrawer(int gravity) { }
-        public void OpenDrawer(int gravity) { }
     }
 }
 
@@ -214,7 +209,7 @@ namespace Android.Support.V7.Preferences
             {
                 string key = Android.Views.Menu.Attr(e, "key"), def = Android.Views.Menu.Attr(e, "defaultValue");
                 if (key == null || def == null || FilePreferences.Default.Contains(key)) continue;
-                if (e.Name.LocalName.EndsWith("SwitchPreferenceCompat") || e.Name.LocalName.EndsWith("CheckBoxPreference")) ed.PutBoolean(key, def == "true"); else ed.PutString(key, Device.Text(def));
+                if (e.Name.LocalName.EndsWith("SwitchPreferenceCompat")) ed.PutBoolean(key, def == "true"); else ed.PutString(key, Device.Text(def));
             }
             ed.Apply();
         }
@@ -228,7 +223,6 @@ namespace Android.Support.V7.Preferences
         public bool Visible { get; set; } = true;
         public bool Enabled { get; set; } = true;
         internal string Default;
-        internal PreferenceGroup Parent;
         public event EventHandler<PreferenceChangeEventArgs> PreferenceChange;
         public event EventHandler<PreferenceClickEventArgs> PreferenceClick;
         public class PreferenceChangeEventArgs : EventArgs
@@ -274,7 +268,6 @@ namespace Android.Support.V7.Preferences
         internal override string Value => Checked ? "on" : "off";
     }
     public class SwitchPreferenceCompat : TwoStatePreference { }
-    public class CheckBoxPreference : TwoStatePreference { }
     public class EditTextPreference : Preference
     {
         public string Text { get => Prefs.GetString(Key, Device.Text(Default)); set => Prefs.Edit().PutString(Key, value).Apply(); }
@@ -313,9 +306,9 @@ namespace Android.Support.V7.Preferences
             string A(string n) => Device.Text(Android.Views.Menu.Attr(e, n));
             var name = e.Name.LocalName.Split('.').Last();
             Preference p = name == "PreferenceScreen" ? new PreferenceScreen { fragment = this } : name == "PreferenceCategory" ? new PreferenceCategory()
-                : name == "SwitchPreferenceCompat" || name == "SwitchPreference" ? new SwitchPreferenceCompat() : name == "CheckBoxPreference" ? new CheckBoxPreference()
+                : name == "SwitchPreferenceCompat" ? new SwitchPreferenceCompat()
                 : name == "EditTextPreference" ? new EditTextPreference() : name == "ListPreference" ? new ListPreference() : new Preference();
-            p.Key = A("key"); p.Title = A("title"); p.Summary = A("summary"); p.Default = Android.Views.Menu.Attr(e, "defaultValue"); p.Parent = parent;
+            p.Key = A("key"); p.Title = A("title"); p.Summary = A("summary"); p.Default = Android.Views.Menu.Attr(e, "defaultValue");
             if (p is ListPreference l)
             {
                 l.entries = Activity.Resources.GetStringArray(Device.ResId("array", Android.Views.Menu.Attr(e, "entries").Split('/').Last()));

@@ -28,9 +28,8 @@ namespace Android.Views
     public class ViewTreeObserver : Java.Lang.Object { public event EventHandler GlobalLayout; }
     public class Window : Java.Lang.Object
     {
-        public WindowManagerFlags Flags;
         public bool RequestFeature(WindowFeatures f) => true;
-        public void AddFlags(WindowManagerFlags f) => Flags |= f;
+        public void AddFlags(WindowManagerFlags f) { }
         public void SetSoftInputMode(SoftInput mode) { }
     }
     public interface IMenuItem
@@ -40,7 +39,7 @@ namespace Android.Views
         bool IsChecked { get; }
         IMenuItem SetChecked(bool c);
     }
-    public interface IMenu { IMenuItem GetItem(int index); IMenuItem FindItem(int id); int Size(); }
+    public interface IMenu { IMenuItem GetItem(int index); }
 
     /// <summary>A menu read from a menu resource.</summary>
     public class Menu : Java.Lang.Object, IMenu
@@ -65,8 +64,6 @@ namespace Android.Views
         }
         internal static string Attr(XElement e, string name) => (string)e.Attributes().FirstOrDefault(a => a.Name.LocalName == name);
         public IMenuItem GetItem(int index) => Items[index];
-        public IMenuItem FindItem(int id) => Items.FirstOrDefault(i => i.ItemId == id);
-        public int Size() => Items.Count;
     }
 
     public class View : Java.Lang.Object
@@ -118,10 +115,8 @@ namespace Android.Views
         public View FindViewById(int id) => All().FirstOrDefault(v => v.Id == id);
         public T FindViewById<T>(int id) where T : View => (T)FindViewById(id);
         public bool RequestFocus() => true;
-        public void ClearFocus() { }
         public void SetBackgroundColor(Android.Graphics.Color c) => BackgroundColor = c;
         public void SetBackgroundDrawable(Android.Graphics.Drawables.Drawable d) { }
-        public void SetBackgroundResource(int id) { }
         public ViewTreeObserver ViewTreeObserver { get; } = new ViewTreeObserver();
         public ScrollbarStyles ScrollBarStyle { get; set; }
         public bool HorizontalScrollBarEnabled { get; set; }
@@ -131,12 +126,9 @@ namespace Android.Views
     {
         public ViewGroup(Context c) : base(c) { }
         public readonly List<View> Children = new List<View>();
-        public int ChildCount => Children.Count;
-        public View GetChildAt(int i) => Children[i];
         public void AddView(View v) => AddView(v, Children.Count);
         public void AddView(View v, int index) { v.Parent?.RemoveView(v); v.Parent = this; Children.Insert(index, v); }
         public void RemoveView(View v) { Children.Remove(v); v.Parent = null; }
-        public void RemoveAllViews() { foreach (var c in Children.ToList()) RemoveView(c); }
         public class LayoutParams : Java.Lang.Object
         {
             public const int MatchParent = -1, WrapContent = -2;
@@ -225,20 +217,14 @@ namespace Android.Widget
         public Android.Graphics.Typeface Typeface { get; set; }
         public Java.Lang.Object KeyListener { get; set; } = new Java.Lang.Object();
         public Android.Text.Method.IMovementMethod MovementMethod { get; set; }
-        public Android.Graphics.Color TextColor;
         Android.Text.IInputFilter[] filters = new Android.Text.IInputFilter[0];
         public void SetFilters(Android.Text.IInputFilter[] f) => filters = f;
-        public void SetText(string t, BufferType b) => Text = t;
-        public void SetTextColor(Android.Graphics.Color c) => TextColor = c;
-        public void SetTextSize(Android.Util.ComplexUnitType u, float size) { }
-        public void SetSingleLine(bool s) { }
         public Java.Lang.ICharSequence TextFormatted { get => new Java.Lang.String(Text); set => Text = value?.ToString(); }
         public void SetPadding(int l, int t, int r, int b) { }
         public int Length() => Text.Length;
         public void SetSelection(int i) { }
         public void Append(string s) => Text += s;
         internal override string Describe() => " \"" + (InputType.HasFlag(Android.Text.InputTypes.TextVariationPassword) ? new string('•', Text.Length) : Text).Replace("\r", "").Replace("\n", "\\n") + "\"";
-        public enum BufferType { Normal, Spannable, Editable }
     }
     public class EditText : TextView { public EditText(Context c) : base(c) { } }
     public class Button : TextView { public Button(Context c) : base(c) { } }
@@ -248,14 +234,11 @@ namespace Android.Widget
         public bool Checked { get; set; }
         internal override string Describe() => base.Describe() + (Checked ? " [on]" : " [off]");
     }
-    public class CheckBox : CompoundButton { public CheckBox(Context c) : base(c) { } }
-    public class Switch : CompoundButton { public Switch(Context c) : base(c) { } }
     public class ImageView : View
     {
         public ImageView(Context c) : base(c) { }
         public Android.Graphics.Bitmap Bitmap;
         public void SetImageBitmap(Android.Graphics.Bitmap b) => Bitmap = b;
-        public void SetImageResource(int id) { }
         internal override string Describe() => Bitmap == null ? "" : " [photo]";
     }
     public class ImageButton : ImageView { public ImageButton(Context c) : base(c) { } }
@@ -270,8 +253,6 @@ namespace Android.Widget
         public new class LayoutParams : MarginLayoutParams { public LayoutParams(int w, int h) : base(w, h) { } }
     }
     public class FrameLayout : ViewGroup { public FrameLayout(Context c) : base(c) { } }
-    public class RelativeLayout : ViewGroup { public RelativeLayout(Context c) : base(c) { } }
-    public class ScrollView : ViewGroup { public ScrollView(Context c) : base(c) { } }
     public class TableLayout : LinearLayout { public TableLayout(Context c) : base(c) { } }
     public class TableRow : LinearLayout { public TableRow(Context c) : base(c) { } }
 
@@ -327,7 +308,6 @@ namespace Android.Widget
         public IListAdapter Adapter { get => adapter; set => adapter = value; }
         public ChoiceMode ChoiceMode { get; set; }
         public int CheckedItemPosition { get; private set; } = -1;
-        public int SelectedItemPosition { get; private set; } = -1;
         public event EventHandler<ItemClickEventArgs> ItemClick;
         public event EventHandler<ItemLongClickEventArgs> ItemLongClick;
         internal int Count => adapter?.Count ?? 0;
@@ -352,9 +332,7 @@ namespace Android.Widget
             Check(n - 1, n);
             ItemLongClick?.Invoke(this, new ItemLongClickEventArgs(Row(n - 1), n - 1, n - 1));
         }
-        public void SetSelection(int position) => SelectedItemPosition = position;
-        public void SetItemChecked(int position, bool value) { if (value) CheckedItemPosition = position; else if (CheckedItemPosition == position) CheckedItemPosition = -1; }
-        public void ClearChoices() => CheckedItemPosition = -1;
+        public void SetSelection(int position) { }
     }
 
     public class FilterResults : Java.Lang.Object

@@ -1,12 +1,10 @@
 #!/usr/bin/env bash
-# Stand-in for the FTP server that the app sends reports to (App.FTPaddress = localhost:PORT): Debian's
+# Stand-in for the FTP server that the app sends reports to (App.FTPaddress = localhost:2121): Debian's
 # python3-pyftpdlib on localhost with one user and its folder. Idempotent: installs the package if missing,
 # makes the folder, starts the server unless it is already listening.
-# Settings (environment): WORKTIME_FTP_PORT 2121, WORKTIME_FTP_USER worktime, WORKTIME_FTP_PASS worktime,
-# WORKTIME_FTP_DIR /tmp/worktime-ftp (the server's log is WORKTIME_FTP_DIR.log).
 set -eu
-port=${WORKTIME_FTP_PORT:-2121} user=${WORKTIME_FTP_USER:-worktime} pass=${WORKTIME_FTP_PASS:-worktime}
-dir=${WORKTIME_FTP_DIR:-/tmp/worktime-ftp}
+port=2121 user=worktime pass=worktime
+dir=/tmp/worktime-ftp
 up() { (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; }
 /usr/bin/python3 -c 'import pyftpdlib' 2>/dev/null ||
   { apt-get update -q && DEBIAN_FRONTEND=noninteractive apt-get install -y -q python3-pyftpdlib; } >&2

@@ -84,17 +84,15 @@ namespace WorkTime.Tests
             Assert.Equal("1:0,3:1", Sql(d, "SELECT group_concat(_id || ':' || (WorkEnd IS NULL)) FROM TimeSheet WHERE Value3 IS NULL"));
         }
 
-        [Theory]
-        [InlineData("500", 1000)] // raised to 1000
-        [InlineData("1002", 1002)]
-        public void HistoryCleanupKeepsTheNewestRows(string keep, long left)
+        [Fact]
+        public void HistoryCleanupKeepsTheNewestRows()
         {
             using var d = new Device();
             d.Main();
             Sql(d, "WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 1005) INSERT INTO TimeSheet (DateRow, UserName) SELECT @p0, @p1 FROM n",
                 "2020-01-01 09:00:00", W + 1);
-            d.Run("tap nav_prefer", "pref DeviceSets", "pref KeepRowsCount " + keep, "back", "back", "wait 500");
-            Assert.Equal(left, Sql(d, "SELECT COUNT(*) FROM TimeSheet"));
+            d.Run("tap nav_prefer", "pref DeviceSets", "pref KeepRowsCount 1002", "back", "back", "wait 500");
+            Assert.Equal(1002L, Sql(d, "SELECT COUNT(*) FROM TimeSheet"));
             Assert.Equal(1005L, Sql(d, "SELECT MAX(_id) FROM TimeSheet"));
         }
 

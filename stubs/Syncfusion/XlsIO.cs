@@ -3,8 +3,7 @@
 // the Rows/Columns arrays 0-based (Rows[0] is row 1) and cover the used range. Pixels become Excel's units at
 // 96 DPI: row height in points = px * 0.75, column width in characters = (px - 5) / 7 (digit width of Calibri 11,
 // less the 5 px padding that ClosedXML adds back when it writes the width).
-// ClosedXML cannot write drawing shapes: AddAutoShapes keeps the shape (place, size, colours) on the sheet
-// object, and it is not saved to the file.
+// ClosedXML cannot write drawing shapes: the shape AddAutoShapes returns is not saved to the file.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -51,20 +50,19 @@ namespace Syncfusion.XlsIO
         internal Styles() { }
         public IStyle Add(string name) { var s = new Style(name); _d.Add(name, s); return s; }
     }
-    public interface IFont { bool Bold { get; set; } }
-    public interface IExtendedFormat { Color Color { get; set; } IFont Font { get; } ExcelHAlign HorizontalAlignment { get; set; } ExcelVAlign VerticalAlignment { get; set; } }
-    public interface IStyle : IExtendedFormat { string Name { get; } void BeginUpdate(); void EndUpdate(); }
+    public interface IFont { bool Bold { set; } }
+    public interface IExtendedFormat { Color Color { set; } IFont Font { get; } ExcelHAlign HorizontalAlignment { set; } ExcelVAlign VerticalAlignment { set; } }
+    public interface IStyle : IExtendedFormat { void BeginUpdate(); void EndUpdate(); }
     sealed class Style : IStyle, IFont
     {
         readonly List<IXLRange> _users = new List<IXLRange>();
         int _updating; Color? _color; bool _bold; ExcelHAlign _h; ExcelVAlign _v = ExcelVAlign.VAlignBottom;
-        internal Style(string name) { Name = name; }
-        public string Name { get; }
-        public Color Color { get => _color ?? default(Color); set { _color = value; Changed(); } }
+        internal Style(string name) { }
+        public Color Color { set { _color = value; Changed(); } }
         public IFont Font => this;
-        public bool Bold { get => _bold; set { _bold = value; Changed(); } }
-        public ExcelHAlign HorizontalAlignment { get => _h; set { _h = value; Changed(); } }
-        public ExcelVAlign VerticalAlignment { get => _v; set { _v = value; Changed(); } }
+        public bool Bold { set { _bold = value; Changed(); } }
+        public ExcelHAlign HorizontalAlignment { set { _h = value; Changed(); } }
+        public ExcelVAlign VerticalAlignment { set { _v = value; Changed(); } }
         public void BeginUpdate() => _updating++;
         public void EndUpdate() { _updating = Math.Max(0, _updating - 1); Changed(); }
         void Changed() { if (_updating == 0) _users.ForEach(Write); }
@@ -83,28 +81,26 @@ namespace Syncfusion.XlsIO
     public interface IRange
     {
         IRange this[string address] { get; }
-        string Text { get; set; }
-        string Formula { get; set; }
-        string NumberFormat { get; set; }
-        IStyle CellStyle { get; set; }
+        string Text { set; }
+        string Formula { set; }
+        string NumberFormat { set; }
+        IStyle CellStyle { set; }
         void AutofitColumns();
         void FreezePanes();
     }
     sealed class Range : IRange
     {
         internal readonly IXLRange XL;
-        IStyle _style;
         internal Range(IXLRange xl) { XL = xl; }
         public IRange this[string address] => new Range(XL.Worksheet.Range(address));
         // Text is a string value, kept as text even when it looks like a number or a time.
-        public string Text { get => XL.FirstCell().GetFormattedString(); set { foreach (var c in XL.Cells()) c.Value = value; } }
+        public string Text { set { foreach (var c in XL.Cells()) c.Value = value; } }
         public string Formula
         {
-            get => XL.FirstCell().HasFormula ? "=" + XL.FirstCell().FormulaA1 : null;
             set { foreach (var c in XL.Cells()) c.FormulaA1 = value.StartsWith("=") ? value.Substring(1) : value; }
         }
-        public string NumberFormat { get => XL.Style.NumberFormat.Format; set => XL.Style.NumberFormat.Format = value; }
-        public IStyle CellStyle { get => _style; set { _style = value; ((Style)value).Use(XL); } }
+        public string NumberFormat { set => XL.Style.NumberFormat.Format = value; }
+        public IStyle CellStyle { set { ((Style)value).Use(XL); } }
         public void AutofitColumns()
         {
             var a = XL.RangeAddress;
@@ -117,7 +113,7 @@ namespace Syncfusion.XlsIO
 
     public interface IWorksheet
     {
-        string Name { get; set; }
+        string Name { set; }
         IRange Range { get; }
         IRange UsedRange { get; }
         IRange[] Rows { get; }
@@ -138,7 +134,7 @@ namespace Syncfusion.XlsIO
         {
             _xl = xl; HyperLinks = new HyperLinks(); Pictures = new Pictures(xl); Shapes = new Shapes(); AutoFilters = new AutoFilters(xl);
         }
-        public string Name { get => _xl.Name; set => _xl.Name = value; }
+        public string Name { set => _xl.Name = value; }
         public IRange Range => new Range(_xl.Range(1, 1, XLHelper.MaxRowNumber, XLHelper.MaxColumnNumber));
         // An empty sheet has no used range: UsedRange falls back to A1, while Rows and Columns are empty arrays
         // as in XlsIO (SaveReport's Rows[0] then throws, and the app reads the null report as "no records").
@@ -157,21 +153,21 @@ namespace Syncfusion.XlsIO
             _xl.Protect(password, XLProtectionAlgorithm.Algorithm.SHA512, XLSheetProtectionElements.None);
     }
 
-    public interface IHyperLink { ExcelHyperLinkType Type { get; set; } string Address { get; set; } string ScreenTip { get; set; } string TextToDisplay { get; set; } }
+    public interface IHyperLink { ExcelHyperLinkType Type { set; } string Address { set; } string ScreenTip { set; } string TextToDisplay { set; } }
     public sealed class HyperLinks { internal HyperLinks() { } public IHyperLink Add(IRange range) => new HyperLink(((Range)range).XL.FirstCell()); }
     sealed class HyperLink : IHyperLink
     {
         readonly IXLCell _cell; ExcelHyperLinkType _type = ExcelHyperLinkType.Url; string _address, _tip;
         internal HyperLink(IXLCell cell) { _cell = cell; }
-        public ExcelHyperLinkType Type { get => _type; set { _type = value; Write(); } }
-        public string Address { get => _address; set { _address = value; Write(); } }
-        public string ScreenTip { get => _tip; set { _tip = value; Write(); } }
-        public string TextToDisplay { get => _cell.GetFormattedString(); set => _cell.Value = value; }
+        public ExcelHyperLinkType Type { set { _type = value; Write(); } }
+        public string Address { set { _address = value; Write(); } }
+        public string ScreenTip { set { _tip = value; Write(); } }
+        public string TextToDisplay { set => _cell.Value = value; }
         void Write() => _cell.SetHyperlink(_address == null || _type == ExcelHyperLinkType.None ? null
             : _type == ExcelHyperLinkType.Workbook ? new XLHyperlink(_address, _tip) : new XLHyperlink(new Uri(_address, UriKind.RelativeOrAbsolute), _tip));
     }
 
-    public interface IPictureShape { int Height { get; set; } int Width { get; set; } }
+    public interface IPictureShape { int Height { set; } int Width { set; } }
     public sealed class Pictures
     {
         readonly IXLWorksheet _xl;
@@ -182,8 +178,8 @@ namespace Syncfusion.XlsIO
     {
         readonly IXLPicture _p;
         internal Picture(IXLPicture p) { _p = p; }
-        public int Height { get => _p.Height; set => _p.Height = value; }   // pixels
-        public int Width { get => _p.Width; set => _p.Width = value; }
+        public int Height { set => _p.Height = value; }   // pixels
+        public int Width { set => _p.Width = value; }
     }
 
     public interface IShape { int Height { get; set; } int Width { get; set; } ShapeLine Line { get; } ShapeFill Fill { get; } }
@@ -191,18 +187,15 @@ namespace Syncfusion.XlsIO
     public sealed class ShapeFill { public Color BackColor { get; set; } }
     public sealed class Shapes
     {
-        internal readonly List<Shape> List = new List<Shape>();   // kept only: ClosedXML does not save shapes
         internal Shapes() { }
         public IShape AddAutoShapes(AutoShapeType type, int row, int column, int height, int width)
         {
-            var s = new Shape { Type = type, Row = row, Column = column, Height = height, Width = width };
-            List.Add(s);
+            var s = new Shape { Height = height, Width = width };
             return s;
         }
     }
     sealed class Shape : IShape
     {
-        internal AutoShapeType Type; internal int Row, Column;
         public int Height { get; set; }   // pixels
         public int Width { get; set; }
         public ShapeLine Line { get; } = new ShapeLine();
@@ -216,7 +209,6 @@ namespace Syncfusion.XlsIO
         internal AutoFilters(IXLWorksheet xl) { _xl = xl; }
         public IRange FilterRange
         {
-            get => _xl.AutoFilter.IsEnabled ? new Range(_xl.AutoFilter.Range) : null;
             set => ((Range)value).XL.SetAutoFilter();
         }
         // The filter of the index-th column (0-based) of the filter range. ClosedXML's own filter column is only
@@ -230,5 +222,5 @@ namespace Syncfusion.XlsIO
             }
         }
     }
-    sealed class AutoFilter : IAutoFilter { internal readonly IXLAutoFilter Filter; internal readonly int Column; internal AutoFilter(IXLAutoFilter f, int column) { Filter = f; Column = column; } }
+    sealed class AutoFilter : IAutoFilter { internal AutoFilter(IXLAutoFilter f, int column) { } }
 }
