@@ -32,8 +32,8 @@ namespace Android.Graphics
 
     public sealed class Typeface : Java.Lang.Object
     {
-        public static readonly Typeface Default = new Typeface(false), DefaultBold = new Typeface(true);
-        Typeface(bool bold) { }
+        public static readonly Typeface Default = new Typeface(), DefaultBold = new Typeface();
+        Typeface() { }
     }
 
     public static class PorterDuff { public enum Mode { Multiply } }

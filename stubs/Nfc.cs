@@ -10,7 +10,7 @@ namespace Android.Nfc
 {
     public class Tag : Java.Lang.Object
     {
-        internal Tag(byte[] id) { }
+        internal Tag() { }
     }
 
     public class NfcAdapter : Java.Lang.Object
@@ -36,7 +36,7 @@ namespace Android.Nfc
             if (a == null || a != Device.Top || !a.resumed || a.IsFinishing || Device.AtHome) return;
             var target = adapter.pending?.Intent;
             var intent = new Intent(ActionTagDiscovered) { Component = target?.Component ?? a.GetType(), Flags = target?.Flags ?? 0 };
-            intent.PutExtra(ExtraTag, new Tag(id.ToArray()));
+            intent.PutExtra(ExtraTag, new Tag());
             intent.PutExtra(ExtraId, id.ToArray());
             if (intent.Component == a.GetType() && (intent.Flags & ActivityFlags.SingleTop) != 0)
             {

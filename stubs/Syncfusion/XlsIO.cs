@@ -48,7 +48,7 @@ namespace Syncfusion.XlsIO
     {
         readonly Dictionary<string, Style> _d = new Dictionary<string, Style>();
         internal Styles() { }
-        public IStyle Add(string name) { var s = new Style(name); _d.Add(name, s); return s; }
+        public IStyle Add(string name) { var s = new Style(); _d.Add(name, s); return s; }
     }
     public interface IFont { bool Bold { set; } }
     public interface IExtendedFormat { Color Color { set; } IFont Font { get; } ExcelHAlign HorizontalAlignment { set; } ExcelVAlign VerticalAlignment { set; } }
@@ -57,8 +57,7 @@ namespace Syncfusion.XlsIO
     {
         readonly List<IXLRange> _users = new List<IXLRange>();
         int _updating; Color? _color; bool _bold; ExcelHAlign _h; ExcelVAlign _v = ExcelVAlign.VAlignBottom;
-        internal Style(string name) { }
-        public Color Color { set { _color = value; Changed(); } }
+                public Color Color { set { _color = value; Changed(); } }
         public IFont Font => this;
         public bool Bold { set { _bold = value; Changed(); } }
         public ExcelHAlign HorizontalAlignment { set { _h = value; Changed(); } }
@@ -218,9 +217,9 @@ namespace Syncfusion.XlsIO
             get
             {
                 if (!_xl.AutoFilter.IsEnabled || index < 0 || index >= _xl.AutoFilter.Range.ColumnCount()) throw new ArgumentOutOfRangeException(nameof(index));
-                return new AutoFilter(_xl.AutoFilter, index + 1);
+                return new AutoFilter();
             }
         }
     }
-    sealed class AutoFilter : IAutoFilter { internal AutoFilter(IXLAutoFilter f, int column) { } }
+    sealed class AutoFilter : IAutoFilter { }
 }
