@@ -66,6 +66,13 @@ namespace WorkTime.Tests
             return false;
         }
 
+        /// <summary>Steps through the commands, then on with "wait 300" until what they printed holds the text; all they printed.</summary>
+        public string StepUntil(string text, params string[] commands)
+        {
+            var o = Step(commands);
+            Xunit.Assert.True(Until(() => (o += Step("wait 300")).Contains(text)), o);
+            return o;
+        }
         public readonly System.Collections.Generic.Dictionary<string, string> Env = new System.Collections.Generic.Dictionary<string, string>();
         Process live;
 

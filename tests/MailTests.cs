@@ -141,8 +141,8 @@ namespace WorkTime.Tests
         {
             using (var d = new Device())
             {
-                var o = d.Main(Settings.Concat(new[] { "pref SourceEmailPass wrong", "pref CheckEmailButton", "wait 3000",
-                    "pref SourceEmailPass apppass", "pref SmtpServer 127.0.0.2", "pref CheckEmailButton", "wait 3000" }).ToArray());
+                var o = d.StepUntil(Failed, Device.ToMain.Concat(Settings).Concat(new[] { "pref SourceEmailPass wrong", "pref CheckEmailButton" }).ToArray());
+                o += d.StepUntil(Failed, "pref SourceEmailPass apppass", "pref SmtpServer 127.0.0.2", "pref CheckEmailButton");
                 Assert.Equal(2, o.Split('\n').Count(l => l.Trim() == Failed));
                 Assert.DoesNotContain("успешно", o);
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Text.RegularExpressions;
 using ClosedXML.Excel;
 using Mono.Data.Sqlite;
@@ -44,9 +45,9 @@ namespace WorkTime.Tests
         {
             using (var d = new Device())
             {
-                var o = d.Main("item listviewWorkers 3", "tap ButtonIN", "wait 500", "item listviewWorkers 4", "tap ButtonIN", "wait 500",
-                    "tap ImageButtonSettingMenu", "tap MainNavigationMenu_GetReport", "item 1 1", "wait 3000",
-                    "tap ImageButtonSettingMenu", "tap MainNavigationMenu_PreviewReport", "item 1 5", "wait 3000");
+                var o = d.StepUntil("share:", Device.ToMain.Concat(new[] { "item listviewWorkers 3", "tap ButtonIN", "wait 500", "item listviewWorkers 4", "tap ButtonIN", "wait 500",
+                    "tap ImageButtonSettingMenu", "tap MainNavigationMenu_GetReport", "item 1 1" }).ToArray());
+                o += d.StepUntil("open:", "tap ImageButtonSettingMenu", "tap MainNavigationMenu_PreviewReport", "item 1 5");
                 var shared = Regex.Match(o, @"share: (\S+\.xlsx)").Groups[1].Value;
                 var opened = Regex.Match(o, @"open: (\S+\.xlsx)").Groups[1].Value;
                 Assert.StartsWith(d.Folder, shared);
@@ -62,8 +63,8 @@ namespace WorkTime.Tests
         {
             using (var d = new Device())
             {
-                var o = d.Main("tap ImageButtonSettingMenu", "tap MainNavigationMenu_GetReport", "item 1 7", "wait 3000");
-                Assert.Contains("toast: В заданном периоде не найдено ни одной записи", o);
+                var o = d.StepUntil("toast: В заданном периоде не найдено ни одной записи",
+                    Device.ToMain.Concat(new[] { "tap ImageButtonSettingMenu", "tap MainNavigationMenu_GetReport", "item 1 7" }).ToArray());
                 Assert.DoesNotContain("share:", o);
             }
         }
