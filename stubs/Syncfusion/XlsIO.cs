@@ -187,11 +187,7 @@ namespace Syncfusion.XlsIO
     public sealed class Shapes
     {
         internal Shapes() { }
-        public IShape AddAutoShapes(AutoShapeType type, int row, int column, int height, int width)
-        {
-            var s = new Shape { Height = height, Width = width };
-            return s;
-        }
+        public IShape AddAutoShapes(AutoShapeType type, int row, int column, int height, int width) => new Shape { Height = height, Width = width };
     }
     sealed class Shape : IShape
     {
