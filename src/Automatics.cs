@@ -25,6 +25,7 @@ namespace WorkTime
             }
             catch (Exception e)
             {
+                StaticVoids.SaveLog("Error expand app: " + e.Message.Trim().Replace("\r\n", " "));
             }
         }
         internal static void wakeDevice()
@@ -37,9 +38,11 @@ namespace WorkTime
                 int ACQUIRE_CAUSES_WAKEUP = (int)pm.Class.GetField("ACQUIRE_CAUSES_WAKEUP").GetInt(null);
                 Android.OS.PowerManager.WakeLock wakeLock = pm.NewWakeLock((WakeLockFlags)(SCREEN_BRIGHT_WAKE_LOCK | FULL_WAKE_LOCK | ACQUIRE_CAUSES_WAKEUP), "ScreenWakeLock");
                 wakeLock.Acquire();
+                wakeLock.Release();
             }
             catch (Exception e)
             {
+                StaticVoids.SaveLog("Error wake device: " + e.Message.Trim().Replace("\r\n", " "));
             }
         }
     }

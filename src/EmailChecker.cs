@@ -22,6 +22,7 @@ namespace WorkTime
 
         internal static void StartImapClient()
         {
+            while (true)
             try
             {
                 using (var client = new ImapClient())
@@ -62,7 +63,6 @@ namespace WorkTime
 
                 }
                 Thread.Sleep(300000);
-                StartImapClient();
             }
         }
 
@@ -152,7 +152,7 @@ namespace WorkTime
         }
         internal static bool ParseSubject(string subject)
         {
-            subject = subject.ToLower().Replace("re:", "").Replace("fw:", "").Replace("re", "").Replace("fw", "");
+            subject = (subject ?? "").ToLower().Replace("re:", "").Replace("fw:", "").Replace("re", "").Replace("fw", "");
             string[] items = subject.Split(new string[] { "-" }, StringSplitOptions.RemoveEmptyEntries);
             if (items.Length == 1)
             {

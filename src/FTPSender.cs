@@ -66,6 +66,7 @@ namespace WorkTime
                 {
                     stream.CopyTo(fileStream);
                 }
+                req.GetResponse().Close();
 
             }
 

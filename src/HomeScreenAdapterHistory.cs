@@ -99,7 +99,7 @@ namespace WorkTime
             }
             catch (System.Exception ex)
             {
-
+                StaticVoids.SaveLog("Error delete history (" + RemoveItem._RowId + "): " + ex.Message.Trim().Replace("\r\n", " "));
             }
         }
 

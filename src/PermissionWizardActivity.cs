@@ -95,6 +95,7 @@ namespace WorkTime
                 {
                     this.StartActivity(new Intent(Application.Context, typeof(MainActivity)));
                     Finish();
+                    return;
                 }
 
                 SetPageViews();

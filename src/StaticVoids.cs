@@ -110,7 +110,7 @@ namespace WorkTime
             _svar.TimeZone = App.LocalTimeZone;
             _svar2.TimeZone = App.LocalTimeZone;
 
-            ExcelEngine excelEngine = new ExcelEngine();
+            using ExcelEngine excelEngine = new ExcelEngine();
             IApplication application = excelEngine.Excel;
             application.DefaultVersion = ExcelVersion.Excel2007;
 
@@ -481,7 +481,7 @@ namespace WorkTime
                 bodyBuilder.TextBody = body;
                
                 if(_ms!=null)
-                    bodyBuilder.Attachments.Add(filename, _ms, new ContentType("application", "xlsx"));
+                    bodyBuilder.Attachments.Add(filename, _ms, new ContentType("application", "vnd.openxmlformats-officedocument.spreadsheetml.sheet"));
                 
                 message.Body = bodyBuilder.ToMessageBody();
                 
@@ -499,6 +499,7 @@ namespace WorkTime
             }
             catch (Exception ex)
             {
+                SaveLog("Error sending email (" + toEmail + " " + App.SmtpServer + ":" + App.SmtpPort + "): " + ex.Message.Trim().Replace("\r\n", " "));
             }
         }
 
@@ -678,6 +679,7 @@ namespace WorkTime
 
                 AssetFileDescriptor afd = App.MainActivity.Assets.OpenFd(filename);
                 App._MediaPlayer.SetDataSource(afd.FileDescriptor, afd.StartOffset, afd.Length);
+                afd.Close();
                 App._MediaPlayer.Prepare();
                 App._MediaPlayer.Start();
             }

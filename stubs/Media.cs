@@ -14,6 +14,7 @@ namespace Android.Content.Res
         public long StartOffset => 0;
         public long Length { get; }
         public AssetFileDescriptor(string name, string path) { Name = name; FileDescriptor = new Java.IO.FileDescriptor(path); Length = new FileInfo(path).Length; }
+        public void Close() { }   // nothing is held open: the descriptor is the asset's path
     }
 }
 

@@ -34,6 +34,7 @@ namespace Android.OS
             public string Tag { get; }
             internal WakeLock(WakeLockFlags flags, string tag) { Flags = flags; Tag = tag; }
             public void Acquire() { StandIn.Device.Print("wake lock: " + Tag + " (" + Flags + ")"); }
+            public void Release() { }
         }
     }
 }

@@ -46,7 +46,8 @@ namespace WorkTime.Tests
 
         static void Send(string user, string subject)
         {
-            var m = new MimeMessage { Subject = subject, Body = new TextPart("plain") { Text = "" } };
+            var m = new MimeMessage { Body = new TextPart("plain") { Text = "" } };
+            if (subject != null) m.Subject = subject; else m.Headers.Remove(HeaderId.Subject);
             m.From.Add(MailboxAddress.Parse(user + "@localhost"));
             m.To.Add(MailboxAddress.Parse("app@localhost"));
             using (var c = new SmtpClient())
@@ -86,6 +87,11 @@ namespace WorkTime.Tests
                 a.Content.DecodeTo(ms);
                 Assert.Equal("Тестовый Сотрудник 1", new XLWorkbook(ms).Worksheet("Report").Cell("B2").GetString());
                 Assert.True(Imap("app", f => f.Fetch(0, -1, MessageSummaryItems.Flags).All(s => s.Flags.Value.HasFlag(MessageFlags.Seen))));
+                // a reply that cannot be sent is logged
+                d.Step("wait 1500", "tap nav_prefer", "pref EmailSets", "pref SmtpPort 1", "tap nav_home");
+                Send("boss", today);
+                var log = "";
+                Assert.True(Device.Until(() => (log = d.Step("tap nav_logs", "screen")).Contains("Error sending email (boss@localhost localhost:1)")), log);
             }
         }
 
@@ -100,10 +106,10 @@ namespace WorkTime.Tests
                 d.Meanwhile = () =>
                 {
                     replies.Add(Mail("guest", 1));
-                    foreach (var s in new[] { "5", "Re: 01.02-3", "15,01,2020", "Fw: отчёт" }) { Send("boss", s); var m = Mail("boss", replies.Count); if (m == null) return; replies.Add(m); }
+                    foreach (var s in new[] { "5", "Re: 01.02-3", "15,01,2020", "Fw: отчёт", null }) { Send("boss", s); var m = Mail("boss", replies.Count); if (m == null) return; replies.Add(m); }
                 };
                 d.Main(Settings.Concat(new[] { "tap nav_home" }).ToArray());
-                Assert.Equal(5, replies.Count(m => m != null));
+                Assert.Equal(6, replies.Count(m => m != null));
                 string Period(string from, string to) => "), отчет за период: " + from + "-" + to;
                 Assert.EndsWith("), у вас нет прав на просмотр отчета", replies[0].Subject);
                 Assert.Contains("добавить адрес guest@localhost в разрешенные адреса", replies[0].TextBody);
@@ -114,6 +120,7 @@ namespace WorkTime.Tests
                 Assert.Empty(replies[3].Attachments);
                 Assert.EndsWith("), неправильный формат периода", replies[4].Subject);
                 Assert.StartsWith("В теме письма должен быть указан период", replies[4].TextBody);
+                Assert.EndsWith("), неправильный формат периода", replies[5].Subject); // a message without a subject
             }
         }
 

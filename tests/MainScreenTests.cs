@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using Mono.Data.Sqlite;
 using Xunit;
 
@@ -114,13 +115,22 @@ namespace WorkTime.Tests
             Directory.CreateDirectory(d.Folder);
             var img = Path.Combine(d.Folder, "red.png");
             using (var b = new Bitmap(640, 480)) { using (var g = Graphics.FromImage(b)) g.Clear(Color.Red); b.Save(img); }
-            d.Main("tap nav_prefer", "pref CameraSets", "pref GetPhoto", "pref DenyRegisterWithoutPhoto", "back", "back",
-                "camera " + img, "item listviewWorkers 3", "tap ButtonIN", "wait 700");
+            d.Step(Device.ToMain.Concat(new[] { "tap nav_prefer", "pref CameraSets", "pref GetPhoto", "pref DenyRegisterWithoutPhoto", "back", "back",
+                "camera " + img, "item listviewWorkers 3", "tap ButtonIN" }).ToArray());
+            Assert.True(Device.Until(() => Sql(d, "SELECT PhotoStart FROM TimeSheet") is byte[]));
             using (var p = new Bitmap(new MemoryStream((byte[])Sql(d, "SELECT PhotoStart FROM TimeSheet"))))
             {
                 var c = p.GetPixel(p.Width / 2, p.Height / 2);
                 Assert.True(c.R > 200 && c.G < 80 && c.B < 80, c.ToString());
             }
+            // no frame in time (the camera is taken away) cancels the departure; once it is back, the next try has its photo
+            var grants = Path.Combine(d.Folder, "permissions.txt");
+            var granted = File.ReadAllText(grants);
+            File.WriteAllText(grants, granted.Replace("android.permission.CAMERA", ""));
+            d.StepUntil("toast: Ошибка получения снимка, попробуйте снова", "tap ButtonOUT");
+            File.WriteAllText(grants, granted);
+            d.Step("tap ButtonOUT");
+            Assert.True(Device.Until(() => Sql(d, "SELECT PhotoEnd FROM TimeSheet") is byte[]));
         }
 
         [Fact]

@@ -59,13 +59,18 @@ namespace WorkTime.Tests
         }
 
         [Fact]
-        public void EmptyPeriodGivesNoRecordsToast()
+        public void EmptyPeriodGivesNoRecordsToastAndAFailedWriteIsLogged()
         {
             using (var d = new Device())
             {
                 var o = d.StepUntil("toast: В заданном периоде не найдено ни одной записи",
                     Device.ToMain.Concat(new[] { "tap ImageButtonSettingMenu", "tap MainNavigationMenu_GetReport", "item 1 7" }).ToArray());
                 Assert.DoesNotContain("share:", o);
+                // a folder stands where today's report is written: the error is logged and the app goes on
+                var today = DateTime.Today.ToString("dd.MM.yyyy");
+                Directory.CreateDirectory(Path.Combine(d.Folder, "sdcard/Pictures/WorkTime/WTR_kiosk_" + today + "-" + today + ".xlsx"));
+                d.Step("item listviewWorkers 3", "tap ButtonIN", "wait 500", "tap ImageButtonSettingMenu", "tap MainNavigationMenu_GetReport", "item 1 1");
+                Assert.True(Device.Until(() => (o = d.Step("tap nav_logs", "screen")).Contains("Error report create (")), o);
             }
         }
     }

@@ -29,13 +29,18 @@ namespace WorkTime.Tests
                 var o = d.Main("tap nav_settings", "type editTextUserName Иванов Иван,777", "tap buttonAddRow",
                     "type EditTextListUsers [П]Дрель,555\\nПетров,888", "tap buttonAddRow",
                     "item SettingslistView 3", "screen", "type editTextUserName Сидоров,10001", "tap buttonEditRow",
-                    "item SettingslistView 1", "tap buttonDeleteRow", "tap buttonSaveUser", "screen",
-                    "tap nav_settings", "type editTextUserName Лишний", "tap buttonAddRow", "tap buttonCancelUser", "screen");
+                    "item SettingslistView 1", "tap buttonDeleteRow", "tap buttonDeleteRow", "tap buttonSaveUser", "screen",
+                    "tap nav_settings", "type editTextUserName Лишний", "tap buttonAddRow", "item SettingslistView 8", "tap buttonDeleteRow",
+                    "type editTextUserName Другой", "tap buttonEditRow", "screen", "tap buttonCancelUser", "screen");
                 Assert.Contains("editTextUserName EditText \"Тестовый Сотрудник 1,10001\"", o);
                 Assert.Contains("toast: Список сохранён", o);
+                // a second Delete and an Edit after the selected row is gone change nothing
+                Assert.DoesNotContain("error: Index was out of range", o);
+                Assert.Contains("SettingslistView ListView (7 rows)", After(o, "Другой"));
                 var main = After(o, "activity: MainActivity");
                 Assert.StartsWith("activity: MainActivity \"Главная\"", main);
                 Assert.Contains("1: 1 | Дрель | Предмет (выдача и возврат)", main);
+                Assert.Contains("2: 2 | Тестовый Предмет 2", main);
                 Assert.Contains("4: 4 | Петров", main);
                 Assert.Contains("5: 5 | Сидоров", main);
                 Assert.DoesNotContain("Тестовый Предмет 1", main);

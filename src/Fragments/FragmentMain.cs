@@ -127,6 +127,8 @@ namespace WorkTime.Fragments
                     // open and share calls are not awaited.
                     App._ThreadMakeReport = new Thread(() =>
                     {
+                      try
+                      {
                         StaticVoids.SetDates(e.Position);
                         MemoryStream stream = null;
                         stream = StaticVoids.SaveReport(App._FD, App._TD, true, "REPORT_PASSWORD_PLACEHOLDER");
@@ -172,6 +174,12 @@ namespace WorkTime.Fragments
                                 File = new Xamarin.Essentials.ShareFile(_tempfile)
                             });
                         }
+                      }
+                      catch (Exception ex)
+                      {
+                        StaticVoids.SaveLog("Error report create (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " "));
+                        ((Activity)App.MainActivity).RunOnUiThread(() => { dialog.Dismiss(); });
+                      }
                     });
               
                     App._ThreadMakeReport.Start();
@@ -228,8 +236,7 @@ namespace WorkTime.Fragments
                         PopupWindow window = popupWindowSelect(App.MainActivity);
                         window.ShowAtLocation(MainLinerlayoutMain, GravityFlags.Center, 0, 0);
                         Android.Views.InputMethods.InputMethodManager imm = (Android.Views.InputMethods.InputMethodManager)App.MainActivity.GetSystemService(Context.InputMethodService);
-                        // CurrentFocus can be null when nothing has focus.
-                        imm.HideSoftInputFromWindow(((Activity)App.MainActivity).CurrentFocus.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
+                        imm.HideSoftInputFromWindow(((Activity)App.MainActivity).CurrentFocus?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
                     }
                     else if (arg1.Item.ItemId == Resource.Id.MainNavigationMenu_PreviewReport)
                     {
@@ -237,7 +244,7 @@ namespace WorkTime.Fragments
                         PopupWindow window = popupWindowSelect(App.MainActivity);
                         window.ShowAtLocation(MainLinerlayoutMain, GravityFlags.Center, 0, 0);
                         Android.Views.InputMethods.InputMethodManager imm = (Android.Views.InputMethods.InputMethodManager)App.MainActivity.GetSystemService(Context.InputMethodService);
-                        imm.HideSoftInputFromWindow(((Activity)App.MainActivity).CurrentFocus.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
+                        imm.HideSoftInputFromWindow(((Activity)App.MainActivity).CurrentFocus?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
                     }
                     else if (arg1.Item.ItemId == Resource.Id.MainNavigationMenu_ResetApp)
                     {
@@ -381,7 +388,7 @@ namespace WorkTime.Fragments
 
         /// <summary>
         /// This runs on the scanner callback thread, so UI changes are marshalled with
-        /// RunOnUiThread. The Toast and sound on missing GPS are not.
+        /// RunOnUiThread. The sound on missing GPS is not.
         /// </summary>
         private bool AutoRegistrationZxing(string searchstr)
         {
@@ -418,7 +425,7 @@ namespace WorkTime.Fragments
                             // them before asking.
                             if (App.Latitude == 0 || App.Longitude == 0)
                             {
-                                Toast.MakeText(App.MainActivity, "Ошибка получения GPS координат, попробуйте снова", ToastLength.Long).Show();
+                                ((MainActivity)App.MainActivity).RunOnUiThread(() => { Toast.MakeText(App.MainActivity, "Ошибка получения GPS координат, попробуйте снова", ToastLength.Long).Show(); });
                                 if (App.SoundEnable) { StaticVoids.PlaySoundAsync("error.mp3"); }
                                 return false;
                             }
@@ -1118,8 +1125,8 @@ namespace WorkTime.Fragments
             }
 
             // The timer is stopped and disposed in both cases so it fires only once.
-            tmr.Stop();
-            tmr.Dispose();
+            ((System.Timers.Timer)sender).Stop();
+            ((System.Timers.Timer)sender).Dispose();
         }
 
         /// <summary>
@@ -1136,14 +1143,14 @@ namespace WorkTime.Fragments
 
             if (App._ThreadStartGetLocation is object && App._ThreadStartGetLocation.IsAlive) { return; }
 
-            App._ThreadStartGetLocation = new Thread(async () =>
+            App._ThreadStartGetLocation = new Thread(() =>
             {
                 try
                 {
                     var locator = Plugin.Geolocator.CrossGeolocator.Current;
                     locator.DesiredAccuracy = 50;
                     
-                    var position = await locator.GetPositionAsync(timeout: TimeSpan.FromSeconds(_timeout), includeHeading: true);
+                    var position = locator.GetPositionAsync(timeout: TimeSpan.FromSeconds(_timeout), includeHeading: true).Result;
 
                     App.Timestamp = position.Timestamp;
                     App.Latitude = position.Latitude;
@@ -1272,6 +1279,9 @@ namespace WorkTime.Fragments
             App.scanFragment = new ZXingScannerFragment() { UseCustomOverlayView = true };
             View _s = Android.Views.LayoutInflater.FromContext(this.Activity).Inflate(Resource.Layout.overlay, null);
             App.scanFragment.CustomOverlayView = _s;
+            ChildFragmentManager.BeginTransaction().Replace(Resource.Id.camera_preview, App.scanFragment).Commit();
+            ChildFragmentManager.ExecutePendingTransactions();
+            scan();
         }
 
         public override void OnResume()
@@ -1667,7 +1677,7 @@ namespace WorkTime.Fragments
                 // (client); every other byte stays zero.
                 byte[] ntpData = new byte[48]; ntpData[0] = 0x1B;
 
-                UdpClient udpClient = new UdpClient(); udpClient.Client.SendTimeout = 2000; udpClient.Client.ReceiveTimeout = 2000;
+                using UdpClient udpClient = new UdpClient(); udpClient.Client.SendTimeout = 2000; udpClient.Client.ReceiveTimeout = 2000;
 
                 IPHostEntry _hostEntry = Dns.GetHostEntry("1.pool.ntp.org");
                 IPEndPoint _endPoint = new IPEndPoint(_hostEntry.AddressList[0], 123);
@@ -1716,7 +1726,7 @@ namespace WorkTime.Fragments
             {
                 byte[] ntpData = new byte[48]; ntpData[0] = 0x1B;
 
-                UdpClient udpClient = new UdpClient(); udpClient.Client.SendTimeout = 1000; udpClient.Client.ReceiveTimeout = 1000;
+                using UdpClient udpClient = new UdpClient(); udpClient.Client.SendTimeout = 1000; udpClient.Client.ReceiveTimeout = 1000;
 
                 IPHostEntry _hostEntry = Dns.GetHostEntry("time.windows.com");
                 IPEndPoint _endPoint = new IPEndPoint(_hostEntry.AddressList[0], 123);

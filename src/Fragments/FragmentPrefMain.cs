@@ -130,7 +130,7 @@ namespace WorkTime.Fragments
 							// Every field used here must exist on this screen, because a missing
 							// preference would throw here on the worker thread.
 							bool SendEmailRes =
-SendTestEmail(SourceEmail.Text.Trim(), SourceEmailPass.Text.Trim(), SmtpServer.Text.Trim(), SmtpPort.Text.Trim(), ImapServer.Text.Trim(), ImapPort.Text.Trim(), SslEnable.Checked);
+SendTestEmail(SourceEmail.Text?.Trim(), SourceEmailPass.Text?.Trim(), SmtpServer.Text?.Trim(), SmtpPort.Text?.Trim(), ImapServer.Text?.Trim(), ImapPort.Text?.Trim(), SslEnable.Checked);
 							(App.MainActivity).RunOnUiThread(() =>
 							{
 								mydialog.Dismiss();
@@ -309,7 +309,7 @@ SendTestEmail(SourceEmail.Text.Trim(), SourceEmailPass.Text.Trim(), SmtpServer.T
 					client.Authenticate(SourceEmail, SourceEmailPass);
 					IMailFolder mailbox = client.Inbox;
 					mailbox.Open(FolderAccess.ReadWrite);
-					IMailFolder sent = client.GetFolder(SpecialFolder.Sent);
+					IMailFolder sent = (client.Capabilities & (ImapCapabilities.SpecialUse | ImapCapabilities.XList)) != 0 ? client.GetFolder(SpecialFolder.Sent) : null;
 					var uids = mailbox.Search(MailKit.Search.SearchQuery.NotSeen);
 					List<UniqueId> ListUids = new List<UniqueId>(uids);
 					// Newest messages are checked first, so the test message is usually found
@@ -319,7 +319,7 @@ SendTestEmail(SourceEmail.Text.Trim(), SourceEmailPass.Text.Trim(), SmtpServer.T
 					{
 						var msg = mailbox.GetMessage(Uid);
 						// The GUID makes sure an older test message is never taken for this one.
-						bool IsTestMessage = msg.Subject.Contains(g.ToString());
+						bool IsTestMessage = msg.Subject?.Contains(g.ToString()) == true;
 
 						if (IsTestMessage)
 						{

@@ -99,9 +99,9 @@ namespace WorkTime.Fragments
                         Toast.MakeText(App.MainActivity, GetString(Resource.String.UsersSavedToFile), ToastLength.Long).Show();
                     }
                 }
-                catch
+                catch (System.Exception err)
                 {
-
+                    Toast.MakeText(App.MainActivity, err.Message, ToastLength.Long).Show();
                 }
             };
 
@@ -136,7 +136,7 @@ namespace WorkTime.Fragments
         }
         /// <summary>
         /// Declared as async void, so exceptions after the await surface only through the outer
-        /// catch, which swallows them.
+        /// catch, which shows them as a file open error.
         /// </summary>
         async void GetUserListFromFile()
         {
@@ -215,7 +215,7 @@ namespace WorkTime.Fragments
             }
             catch
             {
-
+                Toast.MakeText(App.MainActivity, "Ошибка открытия файла", ToastLength.Long).Show();
             }
         }
         public void FillListview()
@@ -276,8 +276,8 @@ namespace WorkTime.Fragments
         {
             ListView l = sender as ListView;
             string[] Column = App.tableItemsUsers[e.Position];
-            // Records the position in the current sorted list. After an add or delete without a
-            // reload, this index may point to a different row.
+            // Records the position in the current sorted list. After an add without a reload,
+            // this index may point to a different row.
             App.SelectedItem = e.Position;
             App.ListSelected = true;
 
@@ -396,8 +396,9 @@ namespace WorkTime.Fragments
                 try
                 {
                     // A stale or out-of-range SelectedItem throws here, and the catch silently
-                    // ignores it. ListSelected stays true afterwards.
+                    // ignores it. The removed row's selection ends with it.
                     App.tableItemsUsers.RemoveAt(App.SelectedItem);
+                    App.ListSelected = false;
                     UsersAdapter.NotifyDataSetChanged();
                 }
                 catch

@@ -21,7 +21,7 @@ namespace Syncfusion.XlsIO
     public enum ExcelSheetProtection { All }   // everything protected: the user may do nothing but read
     public enum AutoShapeType { Rectangle }
 
-    public class ExcelEngine { public IApplication Excel { get; } = new Application(); }
+    public class ExcelEngine : IDisposable { public IApplication Excel { get; } = new Application(); public void Dispose() => Excel.Workbooks.Close(); }
 
     public interface IApplication { ExcelVersion DefaultVersion { get; set; } Workbooks Workbooks { get; } }
     sealed class Application : IApplication
@@ -29,7 +29,13 @@ namespace Syncfusion.XlsIO
         public ExcelVersion DefaultVersion { get; set; } = ExcelVersion.Excel2007;   // ClosedXML writes only .xlsx
         public Workbooks Workbooks { get; } = new Workbooks();
     }
-    public sealed class Workbooks { internal Workbooks() { } public IWorkbook Create(int sheets) => new Workbook(sheets); }
+    public sealed class Workbooks
+    {
+        readonly List<Workbook> _open = new List<Workbook>();
+        internal Workbooks() { }
+        public IWorkbook Create(int sheets) { var w = new Workbook(sheets); _open.Add(w); return w; }
+        internal void Close() { _open.ForEach(w => w.Close()); _open.Clear(); }
+    }
 
     public interface IWorkbook { Worksheets Worksheets { get; } Styles Styles { get; } void SaveAs(Stream stream); }
     sealed class Workbook : IWorkbook
@@ -39,6 +45,7 @@ namespace Syncfusion.XlsIO
         public Worksheets Worksheets { get; }
         public Styles Styles { get; } = new Styles();
         public void SaveAs(Stream stream) => _xl.SaveAs(stream);
+        internal void Close() => _xl.Dispose();
     }
     public sealed class Worksheets { readonly List<Worksheet> _l; internal Worksheets(List<Worksheet> l) { _l = l; } public IWorksheet this[int index] => _l[index]; }
 
