@@ -73,6 +73,13 @@ namespace WorkTime.Tests
             Xunit.Assert.True(Until(() => (o += Step("wait 300")).Contains(text)), o);
             return o;
         }
+        /// <summary>Opens the log screen again until it holds the text; what it showed last.</summary>
+        public string LogUntil(string text)
+        {
+            var log = "";
+            Xunit.Assert.True(Until(() => (log = Step("tap nav_logs", "screen")).Contains(text)), log);
+            return log;
+        }
         public readonly System.Collections.Generic.Dictionary<string, string> Env = new System.Collections.Generic.Dictionary<string, string>();
         Process live;
 

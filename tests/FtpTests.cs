@@ -73,8 +73,7 @@ namespace WorkTime.Tests
                 d.Step(Ftp("pref NewDayFileFTP").Concat(Register(4, "ButtonIN")).ToArray());
                 Assert.Contains("<UserName>Тестовый Сотрудник 2</UserName>", Xml(day));
                 d.Step(Ftp("pref FTPpassword wrong").Concat(Register(4, "ButtonOUT")).ToArray());
-                string log = null;
-                Assert.True(Device.Until(() => (log = d.Step("tap nav_logs", "screen")).Contains("(530)")));
+                var log = d.LogUntil("(530)");
                 Assert.Contains("Error sending to FTP (ftp://localhost:2121/" + day + "_" + name, log);
                 // The registrations stand: Сотрудник 2 left (wrong password).
                 Assert.Equal(new[] { "Тестовый Сотрудник 1 1", "Тестовый Сотрудник 2 1" },

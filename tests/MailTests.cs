@@ -90,8 +90,7 @@ namespace WorkTime.Tests
                 // a reply that cannot be sent is logged
                 d.Step("wait 1500", "tap nav_prefer", "pref EmailSets", "pref SmtpPort 1", "tap nav_home");
                 Send("boss", today);
-                var log = "";
-                Assert.True(Device.Until(() => (log = d.Step("tap nav_logs", "screen")).Contains("Error sending email (boss@localhost localhost:1)")), log);
+                d.LogUntil("Error sending email (boss@localhost localhost:1)");
             }
         }
 

@@ -70,7 +70,7 @@ namespace WorkTime.Tests
                 var today = DateTime.Today.ToString("dd.MM.yyyy");
                 Directory.CreateDirectory(Path.Combine(d.Folder, "sdcard/Pictures/WorkTime/WTR_kiosk_" + today + "-" + today + ".xlsx"));
                 d.Step("item listviewWorkers 3", "tap ButtonIN", "wait 500", "tap ImageButtonSettingMenu", "tap MainNavigationMenu_GetReport", "item 1 1");
-                Assert.True(Device.Until(() => (o = d.Step("tap nav_logs", "screen")).Contains("Error report create (")), o);
+                d.LogUntil("Error report create (");
             }
         }
     }

@@ -135,8 +135,7 @@ namespace WorkTime.Tests
             {
                 d.Step(Device.ToMain.Concat(new[] { "tap nav_prefer", "pref FTPEnable true", "pref FTPSets", "pref FTPaddress localhost:1", "tap nav_home", "wait 1500",
                     "item listviewWorkers 3", "tap ButtonIN" }).ToArray());
-                string log = null;
-                Assert.True(Device.Until(() => (log = d.Step("tap nav_logs", "screen")).Contains("Error sending to FTP (ftp://localhost:1/")));
+                var log = d.LogUntil("Error sending to FTP (ftp://localhost:1/");
                 log = log.Substring(log.LastIndexOf("EditTextLog EditText"));
                 Assert.True(log.IndexOf("Error get internet time") < log.IndexOf("Error sending to FTP"), log);
                 d.Stop();
