@@ -33,9 +33,9 @@ namespace WorkTime
             try
             {
                 Android.OS.PowerManager pm = (PowerManager)App.MainActivity.GetSystemService(Android.Content.Context.PowerService);
-                int SCREEN_BRIGHT_WAKE_LOCK = (int)pm.Class.GetField("SCREEN_BRIGHT_WAKE_LOCK").GetInt(null);
-                int FULL_WAKE_LOCK = (int)pm.Class.GetField("FULL_WAKE_LOCK").GetInt(null);
-                int ACQUIRE_CAUSES_WAKEUP = (int)pm.Class.GetField("ACQUIRE_CAUSES_WAKEUP").GetInt(null);
+                int SCREEN_BRIGHT_WAKE_LOCK = pm.Class.GetField("SCREEN_BRIGHT_WAKE_LOCK").GetInt(null);
+                int FULL_WAKE_LOCK = pm.Class.GetField("FULL_WAKE_LOCK").GetInt(null);
+                int ACQUIRE_CAUSES_WAKEUP = pm.Class.GetField("ACQUIRE_CAUSES_WAKEUP").GetInt(null);
                 Android.OS.PowerManager.WakeLock wakeLock = pm.NewWakeLock((WakeLockFlags)(SCREEN_BRIGHT_WAKE_LOCK | FULL_WAKE_LOCK | ACQUIRE_CAUSES_WAKEUP), "ScreenWakeLock");
                 wakeLock.Acquire();
                 wakeLock.Release();

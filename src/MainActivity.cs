@@ -558,18 +558,18 @@ namespace WorkTime
             switch (position)
             {
                 case 1:
-                    ((Activity)App.MainActivity).Title = "Главная";
+                    App.MainActivity.Title = "Главная";
                     App.CurrentFragmentNumber = 1;
-                    ((Activity)App.MainActivity).InvalidateOptionsMenu();
+                    App.MainActivity.InvalidateOptionsMenu();
                     fragment = FragmentMain.NewInstance();
                     // The menu indexes differ from the position numbers. Settings is menu item 3
                     // and the log is menu item 2.
                     App.navigationView.Menu.GetItem(0).SetChecked(true);
                     break;
                 case 2:
-                    ((Activity)App.MainActivity).Title = "Список сотрудников";
+                    App.MainActivity.Title = "Список сотрудников";
                     App.CurrentFragmentNumber = 2;
-                    ((Activity)App.MainActivity).InvalidateOptionsMenu();
+                    App.MainActivity.InvalidateOptionsMenu();
                     fragment = FragmentSettings.NewInstance();
                     App.navigationView.Menu.GetItem(1).SetChecked(true);
                     break;
@@ -601,9 +601,9 @@ namespace WorkTime
                             // Spaces around both the typed and the stored password are ignored.
                             if (input.Text.ToString().Trim() == App.PrefPassword.Trim())
                             {
-                                ((Activity)App.MainActivity).Title = "Параметры";
+                                App.MainActivity.Title = "Параметры";
                                 App.CurrentFragmentNumber = 3;
-                                ((Activity)App.MainActivity).InvalidateOptionsMenu();
+                                App.MainActivity.InvalidateOptionsMenu();
                                 fragment = new FragmentPrefMain();
                                 App.navigationView.Menu.GetItem(3).SetChecked(true);
                                 // This is the only path where the settings fragment gets committed
@@ -621,16 +621,16 @@ namespace WorkTime
                         // Настройки приложения
                         return;
                     }
-                    ((Activity)App.MainActivity).Title = "Параметры";
+                    App.MainActivity.Title = "Параметры";
                     App.CurrentFragmentNumber = 3;
-                    ((Activity)App.MainActivity).InvalidateOptionsMenu();
+                    App.MainActivity.InvalidateOptionsMenu();
                     fragment = new FragmentPrefMain();
                     App.navigationView.Menu.GetItem(3).SetChecked(true);
                     break;
                 case 4:
-                    ((Activity)App.MainActivity).Title = "Технический журнал";
+                    App.MainActivity.Title = "Технический журнал";
                     App.CurrentFragmentNumber = 4;
-                    ((Activity)App.MainActivity).InvalidateOptionsMenu();
+                    App.MainActivity.InvalidateOptionsMenu();
                     fragment = FragmentLog.NewInstance();
                     App.navigationView.Menu.GetItem(2).SetChecked(true);
 
@@ -698,7 +698,7 @@ namespace WorkTime
                     AlertDialog _dialog = new AlertDialog.Builder(App.MainActivity).SetMessage(Resource.String.Exit)
                         .SetPositiveButton(Resource.String.EnterText, delegate
                         {
-                            ((MainActivity)App.MainActivity).Finish();
+                            App.MainActivity.Finish();
                         })
                         .SetNegativeButton(Resource.String.cancel, delegate { return; })
                         .Show();

@@ -121,7 +121,7 @@ namespace WorkTime
             int RowNumber = -1;
             int lastrow = 0;
 
-            int PhotoHeight = (int)(200);
+            int PhotoHeight = 200;
             int PhotoWidth = (int)(PhotoHeight / App.CamScale);
 
             if (App.PhotoSize == "1")
@@ -441,7 +441,7 @@ namespace WorkTime
                 App.CurrentIP = "";
 
                 App.IpAddresses = Dns.GetHostAddresses(Dns.GetHostName());
-                if (App.IpAddresses != null && App.IpAddresses != null)
+                if (App.IpAddresses != null)
                 {
                     foreach (IPAddress ip in App.IpAddresses)
                     {

@@ -117,7 +117,7 @@ namespace WorkTime.Fragments
 
                     dialog.CancelEvent += (a, h) => 
                     {
-                        ((Activity)App.MainActivity).RunOnUiThread(() =>
+                        App.MainActivity.RunOnUiThread(() =>
                         {
                             dialog.Dismiss();
                         });
@@ -134,11 +134,11 @@ namespace WorkTime.Fragments
                         stream = StaticVoids.SaveReport(App._FD, App._TD, true, "REPORT_PASSWORD_PLACEHOLDER");
                         if (stream is null)
                         {
-                            ((Activity)App.MainActivity).RunOnUiThread(() =>
+                            App.MainActivity.RunOnUiThread(() =>
                             {
                                 Toast.MakeText(App.MainActivity, "В заданном периоде не найдено ни одной записи", ToastLength.Long).Show();
                             });
-                            ((Activity)App.MainActivity).RunOnUiThread(() =>
+                            App.MainActivity.RunOnUiThread(() =>
                             {
                                 dialog.Dismiss();
                             });
@@ -153,7 +153,7 @@ namespace WorkTime.Fragments
                             stream.CopyTo(fileStream);
                         }
 
-                        ((Activity)App.MainActivity).RunOnUiThread(() =>
+                        App.MainActivity.RunOnUiThread(() =>
                         {
                             dialog.Dismiss();
                         });
@@ -178,7 +178,7 @@ namespace WorkTime.Fragments
                       catch (Exception ex)
                       {
                         StaticVoids.SaveLog("Error report create (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " "));
-                        ((Activity)App.MainActivity).RunOnUiThread(() => { dialog.Dismiss(); });
+                        App.MainActivity.RunOnUiThread(() => { dialog.Dismiss(); });
                       }
                     });
               
@@ -187,10 +187,10 @@ namespace WorkTime.Fragments
                 }
                 catch (Exception ex)
                 {
-                    try { StaticVoids.SaveLog("Error report create (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ").ToString()); }
+                    try { StaticVoids.SaveLog("Error report create (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ")); }
                     catch { }
 
-                    ((Activity)App.MainActivity).RunOnUiThread(() =>
+                    App.MainActivity.RunOnUiThread(() =>
                     {
                         dialog.Dismiss();
                     });
@@ -236,7 +236,7 @@ namespace WorkTime.Fragments
                         PopupWindow window = popupWindowSelect(App.MainActivity);
                         window.ShowAtLocation(MainLinerlayoutMain, GravityFlags.Center, 0, 0);
                         Android.Views.InputMethods.InputMethodManager imm = (Android.Views.InputMethods.InputMethodManager)App.MainActivity.GetSystemService(Context.InputMethodService);
-                        imm.HideSoftInputFromWindow(((Activity)App.MainActivity).CurrentFocus?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
+                        imm.HideSoftInputFromWindow(App.MainActivity.CurrentFocus?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
                     }
                     else if (arg1.Item.ItemId == Resource.Id.MainNavigationMenu_PreviewReport)
                     {
@@ -244,11 +244,11 @@ namespace WorkTime.Fragments
                         PopupWindow window = popupWindowSelect(App.MainActivity);
                         window.ShowAtLocation(MainLinerlayoutMain, GravityFlags.Center, 0, 0);
                         Android.Views.InputMethods.InputMethodManager imm = (Android.Views.InputMethods.InputMethodManager)App.MainActivity.GetSystemService(Context.InputMethodService);
-                        imm.HideSoftInputFromWindow(((Activity)App.MainActivity).CurrentFocus?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
+                        imm.HideSoftInputFromWindow(App.MainActivity.CurrentFocus?.WindowToken, Android.Views.InputMethods.HideSoftInputFlags.NotAlways);
                     }
                     else if (arg1.Item.ItemId == Resource.Id.MainNavigationMenu_ResetApp)
                     {
-                        ((MainActivity)App.MainActivity).Finish();
+                        App.MainActivity.Finish();
                         Intent _intent = new Intent(App.MainActivity, typeof(MainActivity));
                         _intent.SetAction(Intent.ActionMain);
                         _intent.SetFlags(ActivityFlags.NewTask);
@@ -296,7 +296,7 @@ namespace WorkTime.Fragments
             listViewHistory = view.FindViewById<ListView>(Resource.Id.listviewHistory);
             listViewHistory.ChoiceMode = ChoiceMode.Single;
             HistoryAdapter = new HomeScreenAdapterHistory(App.MainActivity, App.tableItemsHistory);
-            listViewHistory.Adapter = (HistoryAdapter);
+            listViewHistory.Adapter = HistoryAdapter;
 
             RegisterForContextMenu(listViewHistory);
 
@@ -307,7 +307,7 @@ namespace WorkTime.Fragments
             UsersAdapter = new HomeScreenAdapterUsers(App.MainActivity, App.tableItemsUsers);
          
             listViewWorkers.RequestFocus();
-            listViewWorkers.Adapter = (UsersAdapter);
+            listViewWorkers.Adapter = UsersAdapter;
 
             listViewWorkers.ItemClick += ListViewClick;
 
@@ -408,7 +408,7 @@ namespace WorkTime.Fragments
                         currentPosition = App.tableItemsUsers.IndexOf(item1);
                         App.CurrentUser = item1;
                         App.ListSelected = true;
-                        ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                        App.MainActivity.RunOnUiThread(() =>
                         {
                             UsersAdapter.NotifyDataSetChanged();
                         });
@@ -425,7 +425,7 @@ namespace WorkTime.Fragments
                             // them before asking.
                             if (App.Latitude == 0 || App.Longitude == 0)
                             {
-                                ((MainActivity)App.MainActivity).RunOnUiThread(() => { Toast.MakeText(App.MainActivity, "Ошибка получения GPS координат, попробуйте снова", ToastLength.Long).Show(); });
+                                App.MainActivity.RunOnUiThread(() => { Toast.MakeText(App.MainActivity, "Ошибка получения GPS координат, попробуйте снова", ToastLength.Long).Show(); });
                                 if (App.SoundEnable) { StaticVoids.PlaySoundAsync("error.mp3"); }
                                 return false;
                             }
@@ -445,7 +445,7 @@ namespace WorkTime.Fragments
                         if (ButtonInEnable)
                         {
                             App.ThisStart = true;
-                            ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                            App.MainActivity.RunOnUiThread(() =>
                             {
                                 listViewWorkers.Enabled = false;
                                 Button_IN.Enabled = false;
@@ -457,7 +457,7 @@ namespace WorkTime.Fragments
                         else if (ButtonOutEnable)
                         {
                             App.ThisStart = false;
-                            ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                            App.MainActivity.RunOnUiThread(() =>
                             {
                                 listViewWorkers.Enabled = false;
                                 Button_IN.Enabled = false;
@@ -467,7 +467,7 @@ namespace WorkTime.Fragments
                             });
                         }
 
-                        ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                        App.MainActivity.RunOnUiThread(() =>
                         {
                             // The selection is delayed by 100 ms so it applies after the adapter
                             // refresh has laid out the list.
@@ -489,7 +489,7 @@ namespace WorkTime.Fragments
                     }
                     catch (Exception e)
                     {
-                        ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                        App.MainActivity.RunOnUiThread(() =>
                         {
                             Toast.MakeText(App.MainActivity, e.ToString(), ToastLength.Long).Show();
                         });
@@ -610,7 +610,7 @@ namespace WorkTime.Fragments
                     }
                     catch (Exception ex)
                     {
-                        try { StaticVoids.SaveLog("Error AutoRegistration (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ").ToString()); }
+                        try { StaticVoids.SaveLog("Error AutoRegistration (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ")); }
                         catch { }
 
                         Toast.MakeText(App.MainActivity, ex.ToString(), ToastLength.Long).Show();
@@ -826,9 +826,9 @@ namespace WorkTime.Fragments
             }
             catch (Exception ex)
             {
-                try { StaticVoids.SaveLog("Error UIUpdate (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ").ToString()); }
+                try { StaticVoids.SaveLog("Error UIUpdate (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ")); }
                 catch { }
-                ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                App.MainActivity.RunOnUiThread(() =>
                 {
                     Toast.MakeText(App.MainActivity, ex.ToString(), ToastLength.Long).Show();
                 });
@@ -847,7 +847,7 @@ namespace WorkTime.Fragments
                 ButtonOutEnable = true;
             }
 
-            ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+            App.MainActivity.RunOnUiThread(() =>
             {
                 HistoryAdapter.updateHistoryList(App.tableItemsHistory);
                 if (App.tableItemsHistory.Count() > 0) { listViewHistory.SetSelection(App.tableItemsHistory.Count() - 1); }
@@ -951,7 +951,7 @@ namespace WorkTime.Fragments
                 if (_sqlend > _timeend && _sqlend != 999999999999) { App.CurrentUser[4] = _sqlend.ToString(); }
                 if (_timestart > _sqlend && _timestart != 999999999999) { App.CurrentUser[4] = ""; }
 
-                ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                App.MainActivity.RunOnUiThread(() =>
                 {
                     UsersAdapter.NotifyDataSetChanged();
                 });
@@ -1023,7 +1023,7 @@ namespace WorkTime.Fragments
             }
             string[] TempUsersArray = _currentUsers.ToArray();
 
-            ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+            App.MainActivity.RunOnUiThread(() =>
             {
                 Android.Support.V7.App.AlertDialog alert = new Android.Support.V7.App.AlertDialog.Builder(App.MainActivity).
                     SetTitle(GetString(Resource.String.whotakeit) + " «" + App.CurrentUser[0] + "»?").
@@ -1113,7 +1113,7 @@ namespace WorkTime.Fragments
         {
             if (_UnicID == UnicID)
             {
-                ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                App.MainActivity.RunOnUiThread(() =>
                 {
                     // When a photo is required, registration is cancelled and the scanner fragment
                     // rebuilt. Otherwise the entry is saved without a photo.
@@ -1178,11 +1178,11 @@ namespace WorkTime.Fragments
 
             dialog.CancelEvent += (sender, e) =>
             {
-                ((Activity)App.MainActivity).RunOnUiThread(() =>
+                App.MainActivity.RunOnUiThread(() =>
                 {
                     dialog.Dismiss();
                 });
-                ((Activity)App.MainActivity).RunOnUiThread(() =>
+                App.MainActivity.RunOnUiThread(() =>
                 {
                     MainLinerlayoutMain.Visibility = ViewStates.Visible;
                 });
@@ -1225,7 +1225,7 @@ namespace WorkTime.Fragments
                     {
                         int _width = camera_preview.Width;
                         int px1 = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, 1, Context.Resources.DisplayMetrics);
-                        int DpToPx = Convert.ToInt32(((int)_width) * App.CamScale);
+                        int DpToPx = Convert.ToInt32(_width * App.CamScale);
 
                         LinearLayout.LayoutParams _params = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, DpToPx);
                         camera_preview.LayoutParameters = _params;
@@ -1246,11 +1246,11 @@ namespace WorkTime.Fragments
                     }
                     catch { }
 
-                    ((MainActivity)App.MainActivity).RunOnUiThread(() => 
+                    App.MainActivity.RunOnUiThread(() => 
                     {
                         dialog.Dismiss();
                     });
-                    ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                    App.MainActivity.RunOnUiThread(() =>
                     {
                         MainLinerlayoutMain.Visibility = ViewStates.Visible;
                     });
@@ -1529,7 +1529,7 @@ namespace WorkTime.Fragments
                 }
                 catch (Exception ex)
                 {
-                    try { StaticVoids.SaveLog("Error compress image (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ").ToString()); }
+                    try { StaticVoids.SaveLog("Error compress image (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ")); }
                     catch { }
                 }
             }
@@ -1574,7 +1574,7 @@ namespace WorkTime.Fragments
                             }
                             conn.Close();
 
-                            ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                            App.MainActivity.RunOnUiThread(() =>
                             {
                                 TextViewTime_IN.Text = _df.Format(new Java.Util.Date((App.CurrentTimeNowUnix - 78319) * 1000));
                                 Button_IN.Enabled = false;
@@ -1606,7 +1606,7 @@ namespace WorkTime.Fragments
                             }
                             conn.Close();
 
-                                ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                                App.MainActivity.RunOnUiThread(() =>
                                 {
                                     TextViewTime_OUT.Text = _df.Format(new Java.Util.Date((App.CurrentTimeNowUnix - 78319) * 1000));
                                     Button_IN.Enabled = false;
@@ -1632,10 +1632,10 @@ namespace WorkTime.Fragments
                 catch (Exception ex)
                 {
                     App.WhoTake = "";
-                    try { StaticVoids.SaveLog("Error save record (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ").ToString()); }
+                    try { StaticVoids.SaveLog("Error save record (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ")); }
                     catch { }
 
-                    ((MainActivity)App.MainActivity).RunOnUiThread(() =>
+                    App.MainActivity.RunOnUiThread(() =>
                     {
                         Toast.MakeText(App.MainActivity, ex.ToString(), ToastLength.Long).Show();
                         listViewWorkers.Enabled = true;
@@ -1755,7 +1755,7 @@ namespace WorkTime.Fragments
             }
             catch (Exception ex)
             {
-                try { StaticVoids.SaveLog("Error get internet time (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ").ToString()); }
+                try { StaticVoids.SaveLog("Error get internet time (" + App.CurrentUser + "): " + ex.Message.Trim().Replace("\r\n", " ")); }
                 catch { }
                 TimeNow = _default;
             }

@@ -69,7 +69,7 @@ namespace WorkTime.Fragments
 						else
 						{
 
-							(App.MainActivity).RunOnUiThread(() =>
+							App.MainActivity.RunOnUiThread(() =>
 							{
 								Toast.MakeText(App.MainActivity, GetString(Resource.String.wrongpin), ToastLength.Long).Show();
 							});
@@ -131,11 +131,11 @@ namespace WorkTime.Fragments
 							// preference would throw here on the worker thread.
 							bool SendEmailRes =
 SendTestEmail(SourceEmail.Text?.Trim(), SourceEmailPass.Text?.Trim(), SmtpServer.Text?.Trim(), SmtpPort.Text?.Trim(), ImapServer.Text?.Trim(), ImapPort.Text?.Trim(), SslEnable.Checked);
-							(App.MainActivity).RunOnUiThread(() =>
+							App.MainActivity.RunOnUiThread(() =>
 							{
 								mydialog.Dismiss();
 							});
-							(App.MainActivity).RunOnUiThread(() =>
+							App.MainActivity.RunOnUiThread(() =>
 							{
 								if (SendEmailRes)
 								{
@@ -338,7 +338,7 @@ SendTestEmail(SourceEmail.Text?.Trim(), SourceEmailPass.Text?.Trim(), SmtpServer
 			}
 			catch(Exception ex)
 			{
-				(App.MainActivity).RunOnUiThread(() =>
+				App.MainActivity.RunOnUiThread(() =>
 				{
 					Toast.MakeText(App.MainActivity,ex.ToString(), ToastLength.Long).Show();
 				});
@@ -471,7 +471,7 @@ SendTestEmail(SourceEmail.Text?.Trim(), SourceEmailPass.Text?.Trim(), SmtpServer
 					}
 
 					// An empty value brings back the default summary captured by FillSummaryList.
-					if (string.IsNullOrEmpty((editTextPref.Text)))
+					if (string.IsNullOrEmpty(editTextPref.Text))
 					{
 						p.Summary = _listSummaries.FirstOrDefault(x => x.Key == p.Key).Value;
 					}
@@ -568,7 +568,7 @@ SendTestEmail(SourceEmail.Text?.Trim(), SourceEmailPass.Text?.Trim(), SmtpServer
 							{
 								HttpServer.StartServer();
 							}));
-							(App._ThreadStartWebServer).Start();
+							App._ThreadStartWebServer.Start();
 						}
 						else
 						{
@@ -587,7 +587,7 @@ SendTestEmail(SourceEmail.Text?.Trim(), SourceEmailPass.Text?.Trim(), SmtpServer
 						{
 							EmailChecker.StartEmailChecker();
 						}));
-						(App._ThreadStartEmailServer).Start();
+						App._ThreadStartEmailServer.Start();
 					}
 				}
 				else
@@ -602,7 +602,7 @@ SendTestEmail(SourceEmail.Text?.Trim(), SourceEmailPass.Text?.Trim(), SmtpServer
 					}
 					if (_CheckView.Key == "EmailEnable")
 					{
-						if ((App._ThreadStartEmailServer != null))
+						if (App._ThreadStartEmailServer != null)
 						{
 							App._ThreadStartEmailServer.Abort();
 						}
