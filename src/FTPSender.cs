@@ -23,9 +23,8 @@ namespace WorkTime
                 string FormatAndExtention = "";
                 if (App.FTPXMLFormat)
                 { 
-                    DataTable dt = new DataTable(); 
                     HttpServer.WithPhoto = true;
-                    dt = HttpServer.MakeReport(start_date, end_date);
+                    DataTable dt = HttpServer.MakeReport(start_date, end_date);
                     String xml = HttpServer.DataTableToXML(dt);
                     byte[] byteArray = Encoding.UTF8.GetBytes(xml);
                     stream = new MemoryStream(byteArray);

@@ -197,8 +197,7 @@ namespace WorkTime
             if (Equals(value, default(TObject)) && !typeof(TObject).IsValueType)
                 return null;
 
-            var holder = new JavaHolder(value);
-            return holder;
+            return new JavaHolder(value);
         }
 
         public static TObject ToNetObject<TObject>(this Java.Lang.Object value)

@@ -89,7 +89,6 @@ namespace WorkTime
         public static string getSerialNumber()
         {
             Java.Lang.String serialnum = null;
-            string resultString = null;
             try
             {
                 // android.os.SystemProperties is reached by reflection. Any failure along the way,
@@ -129,9 +128,7 @@ namespace WorkTime
                 serialnum = new Java.Lang.String("unknown");
             }
 
-            resultString = serialnum.ToString();
-
-            return resultString;
+            return serialnum.ToString();
         }
 
         protected override void OnCreate(Bundle savedInstanceState)
@@ -216,7 +213,6 @@ namespace WorkTime
 
                 App.navigationView = FindViewById<NavigationView>(Resource.Id.nav_view);
                 App.navigationView.ItemIconTintList = null;
-                View hView = App.navigationView.GetHeaderView(0);
 
                 App.navigationView.SetNavigationItemSelectedListener(this);
 
@@ -345,12 +341,10 @@ namespace WorkTime
                         stringBuilder.AppendFormat("{0:x2}", b);
                     }
 
-                    string result = stringBuilder.ToString();
+                    string _nfc = stringBuilder.ToString();
 
-                    if (!string.IsNullOrEmpty(result))
+                    if (!string.IsNullOrEmpty(_nfc))
                     {
-                            string _nfc = result;
-
                             try
                             {
                                 // On the staff list screen the tag is written into the edit field,
@@ -695,7 +689,7 @@ namespace WorkTime
                 // Back on other screens goes to the default handling and the back stack.
                 if (App.CurrentFragmentNumber == 1)
                 {
-                    AlertDialog _dialog = new AlertDialog.Builder(App.MainActivity).SetMessage(Resource.String.Exit)
+                    new AlertDialog.Builder(App.MainActivity).SetMessage(Resource.String.Exit)
                         .SetPositiveButton(Resource.String.EnterText, delegate
                         {
                             App.MainActivity.Finish();

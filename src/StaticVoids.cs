@@ -359,8 +359,6 @@ namespace WorkTime
 
                 if (ExcelProtect) worksheet.Protect(ExcelPass, ExcelSheetProtection.All);
 
-                string jpegFileName = App._tempdir.Path + "/excelexample2.xlsx";
-
                 //Saving the workbook.
                 MemoryStream ms = new MemoryStream();
                 workbook.SaveAs(ms);

@@ -84,8 +84,7 @@ namespace WorkTime.Fragments
 
         public static FragmentMain NewInstance()
         {
-            FragmentMain fragment = new FragmentMain { Arguments = new Bundle() };
-            return fragment;
+            return new FragmentMain { Arguments = new Bundle() };
         }
 
         /// <summary>
@@ -130,8 +129,7 @@ namespace WorkTime.Fragments
                       try
                       {
                         StaticVoids.SetDates(e.Position);
-                        MemoryStream stream = null;
-                        stream = StaticVoids.SaveReport(App._FD, App._TD, true, "REPORT_PASSWORD_PLACEHOLDER");
+                        MemoryStream stream = StaticVoids.SaveReport(App._FD, App._TD, true, "REPORT_PASSWORD_PLACEHOLDER");
                         if (stream is null)
                         {
                             App.MainActivity.RunOnUiThread(() =>
@@ -671,7 +669,6 @@ namespace WorkTime.Fragments
             {
                 GetLocation(10);
 
-                ListView _s = sender as ListView;
                 var _selectItem = UsersAdapter[e.Position];
                 
                 App.CurrentUser = _selectItem;
@@ -1204,8 +1201,7 @@ namespace WorkTime.Fragments
                 }
 
                 App.scanFragment = new ZXingScannerFragment() { UseCustomOverlayView = true };
-                View _s = Android.Views.LayoutInflater.FromContext(this.Activity).Inflate(Resource.Layout.overlay, null);
-                App.scanFragment.CustomOverlayView = _s;
+                App.scanFragment.CustomOverlayView = Android.Views.LayoutInflater.FromContext(this.Activity).Inflate(Resource.Layout.overlay, null);
             }
             else
             {
@@ -1277,8 +1273,7 @@ namespace WorkTime.Fragments
         {
             if (App.scanFragment is object) { App.scanFragment.Dispose(); App.scanFragment = null; }
             App.scanFragment = new ZXingScannerFragment() { UseCustomOverlayView = true };
-            View _s = Android.Views.LayoutInflater.FromContext(this.Activity).Inflate(Resource.Layout.overlay, null);
-            App.scanFragment.CustomOverlayView = _s;
+            App.scanFragment.CustomOverlayView = Android.Views.LayoutInflater.FromContext(this.Activity).Inflate(Resource.Layout.overlay, null);
             ChildFragmentManager.BeginTransaction().Replace(Resource.Id.camera_preview, App.scanFragment).Commit();
             ChildFragmentManager.ExecutePendingTransactions();
             scan();
@@ -1452,9 +1447,7 @@ namespace WorkTime.Fragments
             UnicID = Guid.NewGuid().ToString();
 
             DateTime RequestTimeDefault = new DateTime(1900, 01, 01);
-            DateTime RequestTime = new DateTime(1900, 01, 01);
-
-            RequestTime = GetNetTime();
+            DateTime RequestTime = GetNetTime();
             // If network time is missing, the device clock is used and ExactTime is 0. ExactTime
             // is stored as ExactTimeStart or ExactTimeEnd, and it drives the TimeTV flag in the
             // history view.
@@ -1692,12 +1685,11 @@ namespace WorkTime.Fragments
                 int i = 0;
 
                 // Bytes 40 to 43 of the NTP reply hold the whole seconds of the transmit
-                // timestamp, big-endian; each pass shifts left one byte. The Math.Max call only
-                // advances i through Interlocked.Increment, and its result is discarded.
-                while (i <= 3) { intPart = (256 * intPart) + ntpData[40 + i]; Math.Max(Interlocked.Increment(ref i), i - 1); }
+                // timestamp, big-endian; each pass shifts left one byte.
+                while (i <= 3) { intPart = (256 * intPart) + ntpData[40 + i]; i++; }
                 i = 4;
                 // Bytes 44 to 47 hold the fraction of a second in units of 1/2^32 s.
-                while (i <= 7) { fractPart = (256 * fractPart) + ntpData[40 + i]; Math.Max(Interlocked.Increment(ref i), i - 1); }
+                while (i <= 7) { fractPart = (256 * fractPart) + ntpData[40 + i]; i++; }
 
                 // The fraction is scaled to milliseconds by multiplying by 1000 and dividing by
                 // 2^32. For example, 0x80000000 gives 500 ms.
@@ -1740,9 +1732,9 @@ namespace WorkTime.Fragments
                 ulong intPart = 0, fractPart = 0;
                 int i = 0;
 
-                while (i <= 3) { intPart = (256 * intPart) + ntpData[40 + i]; Math.Max(Interlocked.Increment(ref i), i - 1); }
+                while (i <= 3) { intPart = (256 * intPart) + ntpData[40 + i]; i++; }
                 i = 4;
-                while (i <= 7) { fractPart = (256 * fractPart) + ntpData[40 + i]; Math.Max(Interlocked.Increment(ref i), i - 1); }
+                while (i <= 7) { fractPart = (256 * fractPart) + ntpData[40 + i]; i++; }
 
                 ulong milliseconds = (intPart * 1000) + ((fractPart * 1000) / 0x100000000L);
                 TimeSpan _timeSpan = TimeSpan.FromTicks((long)milliseconds * TimeSpan.TicksPerMillisecond);

@@ -39,8 +39,7 @@ namespace WorkTime.Fragments
         public static FragmentSettings NewInstance()
         {
 
-            var frag1 = new FragmentSettings { Arguments = new Bundle() };
-            return frag1;
+            return new FragmentSettings { Arguments = new Bundle() };
         }
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
         {
@@ -274,7 +273,6 @@ namespace WorkTime.Fragments
 
         void ListViewClick(object sender, AdapterView.ItemClickEventArgs e)
         {
-            ListView l = sender as ListView;
             string[] Column = App.tableItemsUsers[e.Position];
             // Records the position in the current sorted list. After an add without a reload,
             // this index may point to a different row.

@@ -17,8 +17,7 @@ namespace WorkTime.Resources.layout
 
         public static FragmentLog NewInstance()
         {
-            var frag1 = new FragmentLog { Arguments = new Bundle() };
-            return frag1;
+            return new FragmentLog { Arguments = new Bundle() };
         }
 
         public override View OnCreateView(LayoutInflater inflater, ViewGroup container, Bundle savedInstanceState)
