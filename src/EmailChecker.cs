@@ -193,9 +193,9 @@ namespace WorkTime
                     sDateTo = day.ToString() + "." + DateTime.Now.Month.ToString("00");
                 }
 
-                bool goodDate2 = DateTime.TryParse(sDateFrom, out startDate);
-                bool goodDate1 = DateTime.TryParse(sDateTo, out endDate);
-                if (goodDate1 && goodDate2)
+                bool goodDateFrom = DateTime.TryParse(sDateFrom, out startDate);
+                bool goodDateTo = DateTime.TryParse(sDateTo, out endDate);
+                if (goodDateTo && goodDateFrom)
                 {
                     return true;
                 }

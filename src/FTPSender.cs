@@ -20,7 +20,7 @@ namespace WorkTime
                 DateTime start_date = DateTime.Today.AddDays(-(DateTime.Today.Day - 1));
                 DateTime end_date = DateTime.Today;
                 MemoryStream stream = null;
-                string FormatAndExtention = "";
+                string FileName = "";
                 if (App.FTPXMLFormat)
                 { 
                     HttpServer.WithPhoto = true;
@@ -32,11 +32,11 @@ namespace WorkTime
                     string dt_value = DateTime.Now.ToString("MM.yyyy");
                     if (App.NewDayFileFTP)
                     {
-                        FormatAndExtention = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID.ToString()+ ".xml"; 
+                        FileName = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID.ToString()+ ".xml"; 
                     }
                     else
                     {
-                        FormatAndExtention = dt_value + "_" + App.DeviceName + "_" + App.RNDID.ToString() + ".xml";
+                        FileName = dt_value + "_" + App.DeviceName + "_" + App.RNDID.ToString() + ".xml";
                     }
                 }
                 else
@@ -46,15 +46,15 @@ namespace WorkTime
                     string dt_value = DateTime.Now.ToString("MM.yyyy");
                     if (App.NewDayFileFTP)
                     {
-                        FormatAndExtention = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID.ToString() + ".xlsx"; 
+                        FileName = DateTime.Now.ToString("dd.MM.yyyy") + "_" + App.DeviceName + "_" + App.RNDID.ToString() + ".xlsx"; 
                     }
                     else
                     {
-                        FormatAndExtention = dt_value + "_" + App.DeviceName + "_" + App.RNDID.ToString() + ".xlsx";
+                        FileName = dt_value + "_" + App.DeviceName + "_" + App.RNDID.ToString() + ".xlsx";
                     }
                 }
                 // собираем путь назначения
-                destinationFile = "ftp://" + App.FTPaddress + "/" + FormatAndExtention;
+                destinationFile = "ftp://" + App.FTPaddress + "/" + FileName;
                 destinationFile = destinationFile.Replace("#", "%23").Replace("\\", "/");
                 //создаем запрос на пересылку
                 WebRequest req = WebRequest.Create(destinationFile);

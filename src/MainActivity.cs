@@ -61,7 +61,7 @@ namespace WorkTime
             base.OnRequestPermissionsResult(requestCode, permissions, grantResults);
         }
 
-        public static void verifyStoragePermissions(Activity activity, string _type)
+        public static void verifyPermissions(Activity activity, string _type)
         {
             // "storage", "camera" and "location" are the only types handled. Any other string does
             // nothing.
@@ -198,7 +198,7 @@ namespace WorkTime
             if ((ContextCompat.CheckSelfPermission(App.MainActivity, Android.Manifest.Permission.ReadExternalStorage) != Android.Content.PM.Permission.Granted)
                 || (ContextCompat.CheckSelfPermission(App.MainActivity, Android.Manifest.Permission.WriteExternalStorage) != Android.Content.PM.Permission.Granted))
             {
-                verifyStoragePermissions(App.MainActivity, "storage");
+                verifyPermissions(App.MainActivity, "storage");
             }
             else
             {

@@ -96,19 +96,17 @@ namespace WorkTime
         {
             var _cs = string.Format("Data Source={0};Version=3;", App._fileBD.Path);
 
-            SimpleDateFormat _svar;
+            SimpleDateFormat _timeFormat;
             if (App.WorkPeriod == "2")
             {
-                _svar = new SimpleDateFormat("dd.MM.yyyy HH:mm");
+                _timeFormat = new SimpleDateFormat("dd.MM.yyyy HH:mm");
             }
             else
             {
-                _svar = new SimpleDateFormat("HH:mm");
+                _timeFormat = new SimpleDateFormat("HH:mm");
             }
 
-            var _svar2 = new SimpleDateFormat("dd.MM.yyyy HH:mm");
-            _svar.TimeZone = App.LocalTimeZone;
-            _svar2.TimeZone = App.LocalTimeZone;
+            _timeFormat.TimeZone = App.LocalTimeZone;
 
             using ExcelEngine excelEngine = new ExcelEngine();
             IApplication application = excelEngine.Excel;
@@ -188,7 +186,7 @@ namespace WorkTime
                             worksheet.Range["E" + lastrow.ToString()].Text = rs["Host"].ToString();
 
                             if (rs["WorkStart"].ToString() != "")
-                                worksheet.Range["F" + lastrow.ToString()].Text = _svar.Format(new Date(((long)rs["WorkStart"] - 78319L) * 1000));
+                                worksheet.Range["F" + lastrow.ToString()].Text = _timeFormat.Format(new Date(((long)rs["WorkStart"] - 78319L) * 1000));
 
                             if (rs["ExactTimeStart"].ToString() == "1")
                                 worksheet.Range["G" + lastrow.ToString()].Text = "✓";
@@ -197,7 +195,7 @@ namespace WorkTime
 
                             if (rs["WorkEnd"].ToString() != "")
                             {
-                                worksheet.Range["I" + lastrow.ToString()].Text = _svar.Format(new Date(((long)rs["WorkEnd"] - 78319L) * 1000));
+                                worksheet.Range["I" + lastrow.ToString()].Text = _timeFormat.Format(new Date(((long)rs["WorkEnd"] - 78319L) * 1000));
 
                                 worksheet.Range["L" + lastrow.ToString()].Formula = "=I" + lastrow.ToString() + "-F" + lastrow.ToString();
                             }
@@ -212,18 +210,18 @@ namespace WorkTime
 
                             // Гиперссылки на координаты GPS
                             IHyperLink _Link1 = worksheet.HyperLinks.Add(worksheet.Range["O" + lastrow.ToString()]);
-                            String _ssl = rs["Value2"].ToString();
+                            String _gpsStart = rs["Value2"].ToString();
                             _Link1.Type = Syncfusion.XlsIO.ExcelHyperLinkType.Url;
-                            _Link1.Address = "https://www.google.com/maps/search/?api=1&query=" + _ssl;
+                            _Link1.Address = "https://www.google.com/maps/search/?api=1&query=" + _gpsStart;
                             _Link1.ScreenTip = "Открыть в Google Maps";
-                            _Link1.TextToDisplay = _ssl;
+                            _Link1.TextToDisplay = _gpsStart;
 
                             IHyperLink _Link2 = worksheet.HyperLinks.Add(worksheet.Range["P" + lastrow.ToString()]);
-                            String _ess = rs["Value3"].ToString();
+                            String _gpsEnd = rs["Value3"].ToString();
                             _Link2.Type = Syncfusion.XlsIO.ExcelHyperLinkType.Url;
-                            _Link2.Address = "https://www.google.com/maps/search/?api=1&query=" + _ess;
+                            _Link2.Address = "https://www.google.com/maps/search/?api=1&query=" + _gpsEnd;
                             _Link2.ScreenTip = "Открыть в Google Maps";
-                            _Link2.TextToDisplay = _ess;
+                            _Link2.TextToDisplay = _gpsEnd;
 
                             // Фотографии
                             bool ispic1 = false;
@@ -336,13 +334,13 @@ namespace WorkTime
                 HeaderCellStyle.VerticalAlignment = ExcelVAlign.VAlignCenter;
                 HeaderCellStyle.EndUpdate();
 
-                IStyle BodytCellStyle = workbook.Styles.Add("BodyStyle");
-                BodytCellStyle.BeginUpdate();
-                BodytCellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
-                BodytCellStyle.VerticalAlignment = ExcelVAlign.VAlignCenter;
-                BodytCellStyle.EndUpdate();
+                IStyle BodyCellStyle = workbook.Styles.Add("BodyStyle");
+                BodyCellStyle.BeginUpdate();
+                BodyCellStyle.HorizontalAlignment = ExcelHAlign.HAlignCenter;
+                BodyCellStyle.VerticalAlignment = ExcelVAlign.VAlignCenter;
+                BodyCellStyle.EndUpdate();
 
-                worksheet.UsedRange.CellStyle = BodytCellStyle;
+                worksheet.UsedRange.CellStyle = BodyCellStyle;
                 worksheet.Rows[0].CellStyle = HeaderCellStyle;
 
                 if (App.WorkPeriod == "1")
@@ -698,8 +696,8 @@ namespace WorkTime
                 App.CamHeight = 720;
                 App.CamScale = (double)App.CamHeight / (double)App.CamWidth;
 
-                int cameraId = 0;
-                int cameraId1 = 0;
+                int frontCameraId = 0;
+                int backCameraId = 0;
 
                 Camera cam = null;
 
@@ -712,18 +710,18 @@ namespace WorkTime
                     Camera.GetCameraInfo(camNo, info);
                     if (info.Facing == Android.Hardware.CameraFacing.Front)
                     {
-                        cameraId = camNo;
+                        frontCameraId = camNo;
                     }
                     if (info.Facing == Android.Hardware.CameraFacing.Back)
                     {
-                        cameraId1 = camNo;
+                        backCameraId = camNo;
                     }
                 }
 
                 if (_front)
-                    cam = Android.Hardware.Camera.Open(cameraId);
+                    cam = Android.Hardware.Camera.Open(frontCameraId);
                 else
-                    cam = Android.Hardware.Camera.Open(cameraId1);
+                    cam = Android.Hardware.Camera.Open(backCameraId);
 
                 Camera.Parameters param = cam.GetParameters();
                 cam.Release();

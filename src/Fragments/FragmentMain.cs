@@ -94,9 +94,9 @@ namespace WorkTime.Fragments
         private PopupWindow popupWindowSelect(Context context)
         {
             PopupWindow popupWindow = new PopupWindow(context);
-            String[] temp = Resources.GetStringArray(Resource.Array.SelectArray);
+            String[] periods = Resources.GetStringArray(Resource.Array.SelectArray);
 
-            ArrayAdapter<string> adapter = new ArrayAdapter<string>(context, Android.Resource.Layout.SimpleListItem1, temp);
+            ArrayAdapter<string> adapter = new ArrayAdapter<string>(context, Android.Resource.Layout.SimpleListItem1, periods);
 
             listViewSelect = new ListView(context);
             listViewSelect.SetBackgroundColor(Resources.GetColor(Resource.Color.white));
@@ -390,21 +390,21 @@ namespace WorkTime.Fragments
         /// </summary>
         private bool AutoRegistrationZxing(string searchstr)
         {
-            foreach (string[] item1 in App.tableItemsUsers)
+            foreach (string[] item in App.tableItemsUsers)
             {
-                if (item1[0].ToLower() == searchstr.ToLower() || item1[1].ToLower() == searchstr.ToLower())
+                if (item[0].ToLower() == searchstr.ToLower() || item[1].ToLower() == searchstr.ToLower())
                 {
                     try
                     {
-                        if (App.CurrentUser == item1)
+                        if (App.CurrentUser == item)
                         {
                             // A repeat scan of the same user within 5 s is dropped so a badge held
                             // at the camera does not record twice.
                             if (DateTime.Now.Subtract(LastZxingRegistration).TotalSeconds < 5) { return false; }
                         }
 
-                        currentPosition = App.tableItemsUsers.IndexOf(item1);
-                        App.CurrentUser = item1;
+                        currentPosition = App.tableItemsUsers.IndexOf(item);
+                        App.CurrentUser = item;
                         App.ListSelected = true;
                         App.MainActivity.RunOnUiThread(() =>
                         {
@@ -499,15 +499,15 @@ namespace WorkTime.Fragments
 
         public void AutoRegistration(string searchstr)
         {
-            foreach (string[] item1 in App.tableItemsUsers)
+            foreach (string[] item in App.tableItemsUsers)
             {
                 // Matching ignores case and accepts either the name (index 0) or the code (index
                 // 1). Every matching user is processed, not only the first.
-                if (item1[0].ToLower() == searchstr.ToLower() || item1[1].ToLower() == searchstr.ToLower())
+                if (item[0].ToLower() == searchstr.ToLower() || item[1].ToLower() == searchstr.ToLower())
                 {
                     try
                     {
-                        if (App.CurrentUser == item1)
+                        if (App.CurrentUser == item)
                         {
                             // A repeat within 5 s for the user already selected is ignored.
                             // LastAutoRegistration is set after each call, even when nothing
@@ -515,8 +515,8 @@ namespace WorkTime.Fragments
                             if (DateTime.Now.Subtract(LastAutoRegistration).TotalSeconds < 5) { return; }
                         }
 
-                        currentPosition = App.tableItemsUsers.IndexOf(item1);
-                        App.CurrentUser = item1;
+                        currentPosition = App.tableItemsUsers.IndexOf(item);
+                        App.CurrentUser = item;
                         App.ListSelected = true;
 
                         UsersAdapter.NotifyDataSetChanged();
@@ -891,7 +891,7 @@ namespace WorkTime.Fragments
                     SqliteDataReader _dr = Command.ExecuteReader();
                     while (_dr.Read())
                     {
-                        string[] _item = App.tableItemsUsers.Find(bk => bk[0] == (string)_dr["UserName"]);
+                        string[] _item = App.tableItemsUsers.Find(row => row[0] == (string)_dr["UserName"]);
                         if (_item != null)
                         {
                             long _timestart = 0;
@@ -1221,9 +1221,9 @@ namespace WorkTime.Fragments
                     {
                         int _width = camera_preview.Width;
                         int px1 = (int)TypedValue.ApplyDimension(ComplexUnitType.Dip, 1, Context.Resources.DisplayMetrics);
-                        int DpToPx = Convert.ToInt32(_width * App.CamScale);
+                        int _previewHeight = Convert.ToInt32(_width * App.CamScale);
 
-                        LinearLayout.LayoutParams _params = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, DpToPx);
+                        LinearLayout.LayoutParams _params = new LinearLayout.LayoutParams(ViewGroup.LayoutParams.MatchParent, _previewHeight);
                         camera_preview.LayoutParameters = _params;
 
                         // Buttons taller than 70 dp are capped at 70 dp with 15 dp side margins.
@@ -1532,8 +1532,8 @@ namespace WorkTime.Fragments
                 string _gps = App.Latitude.ToString().Replace(",", ".") + "," + App.Longitude.ToString().Replace(",", ".");
 
 
-                string _deviceid = "";
-                if (App.CurrentUser.Length > 1) { _deviceid = App.CurrentUser[1]; }
+                string _usercode = "";
+                if (App.CurrentUser.Length > 1) { _usercode = App.CurrentUser[1]; }
 
                 string CurrentFileBD = String.Format("Data Source={0};Version=3;", App._fileBD.Path);
 
@@ -1557,7 +1557,7 @@ namespace WorkTime.Fragments
                                 Command.Parameters.Add("@Host", DbType.String).Value = App.DeviceName;
                                 Command.Parameters.Add("@WorkStart", DbType.Int64).Value = App.CurrentTimeNowUnix;
                                 Command.Parameters.Add("@ExactTimeStart", DbType.Int64).Value = App.ExactTime;
-                                Command.Parameters.Add("@CurrentUserCode", DbType.String).Value = _deviceid;
+                                Command.Parameters.Add("@CurrentUserCode", DbType.String).Value = _usercode;
                                 Command.Parameters.Add("@CurrentGPS", DbType.String).Value = _gps;
                                 Command.Parameters.Add("@WhoTake", DbType.String).Value = App.WhoTake;
                                 // _imageArray is null when photos are off or compression failed,

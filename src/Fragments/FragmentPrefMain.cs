@@ -102,7 +102,7 @@ namespace WorkTime.Fragments
 						if (GPSEnable.Checked && ContextCompat.CheckSelfPermission(App.MainActivity,
 						Android.Manifest.Permission.AccessFineLocation) != Android.Content.PM.Permission.Granted)
 						{
-							MainActivity.verifyStoragePermissions(App.MainActivity, "location");
+							MainActivity.verifyPermissions(App.MainActivity, "location");
 							GPSEnable.Checked = false;
 							e.Handled = true;
 						}

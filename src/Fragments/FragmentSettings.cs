@@ -91,8 +91,8 @@ namespace WorkTime.Fragments
                             // A marked row is written with the LeftShiftSmall prefix and ';'
                             // between name and value. This is the form AddUserToList parses back
                             // on import.
-                            string s=user[2] == "" ? "" : GetString(Resource.String.LeftShiftSmall);
-                            users.Add(s + user[0] + ";" + user[1]);
+                            string marker=user[2] == "" ? "" : GetString(Resource.String.LeftShiftSmall);
+                            users.Add(marker + user[0] + ";" + user[1]);
                         }
                         File.WriteAllLines(path, users);
                         Toast.MakeText(App.MainActivity, GetString(Resource.String.UsersSavedToFile), ToastLength.Long).Show();
@@ -223,15 +223,15 @@ namespace WorkTime.Fragments
             // NULL becomes "", so index 2 is never null for the comparisons below.
             App.tableItemsUsers.Clear();
 
-            string vs = string.Format("Data Source={0};Version=3;", App._fileBD.Path);
+            string connectionString = string.Format("Data Source={0};Version=3;", App._fileBD.Path);
 
             // Open db connection (will create db if not exists)
-            using (SqliteConnection conn23 = new SqliteConnection(vs))
+            using (SqliteConnection conn = new SqliteConnection(connectionString))
             {
-                conn23.Open();
+                conn.Open();
 
                 // Create new query
-                using (var command = conn23.CreateCommand())
+                using (var command = conn.CreateCommand())
                 {
 
                     command.CommandText = "SELECT * FROM Users";
@@ -254,7 +254,7 @@ namespace WorkTime.Fragments
 
                 }
                 // Close db connection
-                conn23.Close();
+                conn.Close();
                 // Rows with a marker (non-empty index 2) sort before rows without one, because the
                 // comparison is reversed on index 2. Ties are ordered by name ascending.
                 // SelectedItem indexes into this sorted order.
@@ -355,11 +355,11 @@ namespace WorkTime.Fragments
                 string _NameValue = UsersEditTextUser.Text.Replace(",", ";").Trim();
                 var LeftShift = GetString(Resource.String.LeftShift);
                 var LeftShiftSmall = GetString(Resource.String.LeftShiftSmall);
-                string s = "";
+                string marker = "";
                 if (_NameValue.ToLower().Contains(LeftShift.ToLower())||
                     _NameValue.ToLower().Contains(LeftShiftSmall.ToLower()))
                 {
-                    s = LeftShift;
+                    marker = LeftShift;
                     _NameValue = _NameValue.Replace(LeftShift, "").
                         Replace(LeftShiftSmall, "").Replace( LeftShift.ToLower(), ""). Replace(LeftShiftSmall.ToLower(),"");
                 }
@@ -370,7 +370,7 @@ namespace WorkTime.Fragments
                     _NameValues[0] = _NameValues[0].Trim();
                     App.tableItemsUsers[App.SelectedItem][0] = _NameValues[0];
                     App.tableItemsUsers[App.SelectedItem][1] = "";
-                    App.tableItemsUsers[App.SelectedItem][2] = s;
+                    App.tableItemsUsers[App.SelectedItem][2] = marker;
                 }
                 else if (_NameValues.Length > 1)
                 {
@@ -379,7 +379,7 @@ namespace WorkTime.Fragments
 
                     App.tableItemsUsers[App.SelectedItem][0] = _NameValues[0];
                     App.tableItemsUsers[App.SelectedItem][1] = _NameValues[1];
-                    App.tableItemsUsers[App.SelectedItem][2] = s;
+                    App.tableItemsUsers[App.SelectedItem][2] = marker;
                 }
 
 
@@ -443,13 +443,13 @@ namespace WorkTime.Fragments
             //insert data
             try
             {
-                string vs = string.Format("Data Source={0};Version=3;", App._fileBD.Path);
+                string connectionString = string.Format("Data Source={0};Version=3;", App._fileBD.Path);
                 // Open db connection (will create db if not exists)
-                using (SqliteConnection conn23 = new SqliteConnection(vs))
+                using (SqliteConnection conn = new SqliteConnection(connectionString))
                 {
-                    conn23.Open();
+                    conn.Open();
 
-                    using (var command = conn23.CreateCommand())
+                    using (var command = conn.CreateCommand())
                     {
 
                         // All rows are deleted and rewritten from the in-memory list, so the table
@@ -482,7 +482,7 @@ namespace WorkTime.Fragments
 
 
                     // Close db connection
-                    conn23.Close();
+                    conn.Close();
                 }
 
 
@@ -504,14 +504,14 @@ namespace WorkTime.Fragments
             _UserNameValue = _UserNameValue.Replace(",", ";").Trim();
             var LeftShift = GetString(Resource.String.LeftShift);
             var LeftShiftSmall = GetString(Resource.String.LeftShiftSmall);
-            string s = "";
+            string marker = "";
             // The marker text, in either resource form and any case, can appear anywhere in the
             // input. It is stripped out and stored as LeftShift in index 2, so stored markers are
             // always LeftShift or "".
             if ((_UserNameValue.ToLower().Contains(LeftShift.ToLower()) ||
                 _UserNameValue.ToLower().Contains(LeftShiftSmall.ToLower())))
             {
-                s = LeftShift;
+                marker = LeftShift;
                 _UserNameValue = _UserNameValue.Replace(LeftShift, "").
                     Replace(LeftShiftSmall, "").Replace(LeftShift.ToLower(), "").Replace(LeftShiftSmall.ToLower(), "");
             }
@@ -530,16 +530,16 @@ namespace WorkTime.Fragments
             else if (sp.Length == 1)
             {
                 sp[0] = sp[0].Trim();
-                string[] ps = App.tableItemsUsers.Find(delegate (string[] bk)
+                string[] existing = App.tableItemsUsers.Find(delegate (string[] row)
                 {
-                    if (bk[0] == sp[0])
+                    if (row[0] == sp[0])
                         return true;
 
                     return false;
                 });
-                if (ps == null)
+                if (existing == null)
                 {
-                    App.tableItemsUsers.Add(new string[] { sp[0], "",s });
+                    App.tableItemsUsers.Add(new string[] { sp[0], "",marker });
                 }
 
             }
@@ -547,19 +547,19 @@ namespace WorkTime.Fragments
             {
                 sp[0] = sp[0].Trim();
                 sp[1] = sp[1].Trim();
-                string[] ps = App.tableItemsUsers.Find(delegate (string[] bk)
+                string[] existing = App.tableItemsUsers.Find(delegate (string[] row)
                 {
                     // A two-part entry is skipped if either its name or its value already exists
                     // in the list. A name-only entry is checked by name alone. Duplicates are
                     // dropped silently.
-                    if ((bk[1] == sp[1] )|| (bk[0] == sp[0]))
+                    if ((row[1] == sp[1] )|| (row[0] == sp[0]))
                         return true;
 
                     return false;
                 });
-                if (ps == null)
+                if (existing == null)
                 {
-                    App.tableItemsUsers.Add(new string[] { sp[0], sp[1] , s});
+                    App.tableItemsUsers.Add(new string[] { sp[0], sp[1] , marker});
                 }
             }
             else
